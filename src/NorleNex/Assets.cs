@@ -339,7 +339,7 @@ namespace NorleNex
                 // Stereo at 44100 Hz gives blockAlign 4 and byteRate 176400.
                 ushort blockAlign = (ushort)(channels * 2);
                 uint byteRate = sampleRate * blockAlign;
-                uint channelConfig = channels == 1 ? 0x4101u : 0x4103u;
+                uint channelConfig = channels == 1 ? 0x4101u : 0x3102u;
 
                 bw.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
                 bw.Write((uint)(56 + pcmData.Length));

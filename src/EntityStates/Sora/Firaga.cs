@@ -104,7 +104,7 @@ namespace EntityStates.Sora
 
 		private void FireFiragaProjectile()
 		{
-			GameObject projectilePrefab = Assets.FiragaProjectile;
+			GameObject projectilePrefab = NorleNex.Assets.FiragaProjectile;
 			if (projectilePrefab == null || ProjectileManager.instance == null || characterBody == null)
 				return;
 

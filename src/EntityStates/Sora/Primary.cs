@@ -392,7 +392,7 @@ namespace EntityStates.Sora
                         // The effect appears on the point of the hurtbox closest to Sora, or at
                         // its transform if it has no collider.
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
 
                 }
@@ -453,7 +453,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
 
                 }
@@ -511,7 +511,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 
@@ -570,7 +570,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 
@@ -626,7 +626,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 
@@ -677,7 +677,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 
@@ -733,7 +733,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 
@@ -793,7 +793,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
 
                 }
@@ -850,7 +850,7 @@ namespace EntityStates.Sora
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
 
                         Vector3 hitFxPos = hurtBox.collider != null ? SafeClosestPoint(hurtBox.collider, transform.position) : hurtBox.transform.position;
-                        NorleNex.PlayableSora.PlayFx(Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
+                        NorleNex.PlayableSora.PlayFx(NorleNex.Assets.UltimaHitFx, hitFxPos, Quaternion.identity, 1);
                     }
                 }
 

@@ -10,7 +10,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Collections;
 using NorleNex;
-using AkSoundEngine = global::AkSoundEngine;
 
 namespace EntityStates.Sora
 {
@@ -86,7 +85,7 @@ namespace EntityStates.Sora
 
                 characterDirection.modelAnimator.SetTrigger("isThunder");
                 netTriggerContainer.animName = "isThunder";
-                NorleNex.PlayableSora.NetServerRequestAnimTrigger.Invoke(netTriggerContainer, thisUser);
+                netTriggerContainer.SendToOtherClients();
 
                 // Picks the thunder sound about 35% of the time and the light attack sound
                 // otherwise.

@@ -7,6 +7,7 @@ using UnityEngine.Networking;
 using RoR2;
 using EntityStates;
 using NorleNex;
+using R2API.Networking.Interfaces;
 
 namespace EntityStates.Sora
 {
@@ -66,7 +67,7 @@ namespace EntityStates.Sora
 
 				base.characterDirection.modelAnimator.SetTrigger("isMagnet");
 				netTriggerContainer.animName = "isMagnet";
-				PlayableSora.NetServerRequestAnimTrigger.Invoke(netTriggerContainer, thisUser);
+				netTriggerContainer.SendToOtherClients();
 
 				AkSoundEngine.PostEvent(PlayableSora.Sounds.MAGNET, base.gameObject);
 
@@ -98,11 +99,11 @@ namespace EntityStates.Sora
 			// The spawn point is recomputed after the delay, so the orb follows where the caster
 			// moved to.
 			spawnPoint = base.transform.position + magnetPosOffset;
-			ClientFxContainer fx = new ClientFxContainer(Assets.MagnetPrefabName, orbDuration, killTime, spawnPoint, Quaternion.identity);
-			PlayableSora.NetServerRequestSpawnFx.Invoke(fx, null);
+			ClientFxContainer fx = new ClientFxContainer(NorleNex.Assets.MagnetPrefabName, orbDuration, killTime, spawnPoint, Quaternion.identity);
+			fx.Send(R2API.Networking.NetworkDestination.Server);
 
 			ServerMagnetContainer container = new ServerMagnetContainer(killTime, orbDuration, spawnPoint, maxDistanceFromOrb);
-			PlayableSora.NetServerRequestMagnetLogic.Invoke(container, null);
+			container.Send(R2API.Networking.NetworkDestination.Server);
 		}
 
 		private float GetAnimationTime(string clipName)

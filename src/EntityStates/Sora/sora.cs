@@ -10,15 +10,13 @@ using UnityEngine.Networking;
 using System.Linq;
 using RoR2.Projectile;
 using NorleNex;
-using AkSoundEngine = global::AkSoundEngine;
 using SoraComponent = NorleNex.SoraComponent;
 
 namespace EntityStates.Sora
 {
     /// <summary>
     /// Main character state for Sora: adds gliding on top of the generic movement, mirrors animator
-    /// parameters to other clients through the mod's network requests, and sets up the mana bar on
-    /// first entry.
+    /// parameters to other clients through the mod's network requests.
     /// </summary>
     public class Sora : GenericCharacterMain
     {
@@ -123,58 +121,6 @@ namespace EntityStates.Sora
             // Can be null when no NetworkUser shares this object's netId; the requests below still
             // receive that null.
             thisUser = NetworkUser.readOnlyInstancesList.Where(x => x.netId == thisInstance.netId).FirstOrDefault();
-
-            if (soraComponent != null)
-            {
-                // The bar is built only once per component, so it survives later entries into this
-                // state.
-                if (soraComponent.ManaBarSlider == null)
-                {
-                    // The bar is attached to the first transform whose name contains "Skill1Root",
-                    // so it shows beside that skill's icon.
-                    var transf = Object.FindObjectsOfType<Transform>().Where(x => x.name.Contains("Skill1Root")).FirstOrDefault();
-
-                    GameObject obj = Object.Instantiate(NorleNex.Assets.ManaBarCanvas);
-
-                    // Only the second child of the canvas prefab is kept; it is moved under the
-                    // skill root before the rest of the prefab is destroyed.
-                    var screenObj = obj.transform.GetChild(1);
-
-                    screenObj.GetComponent<RectTransform>().SetParent(transf);
-                    screenObj.GetComponent<RectTransform>().localPosition = (Vector3.up * 50) + (Vector3.left * 5);
-                    // The canvas child is authored at a much larger scale; this shrinks it to fit
-                    // next to the skill icon.
-                    screenObj.GetComponent<RectTransform>().localScale *= 0.0135f;
-                    soraComponent.ManaBarSlider = screenObj.GetComponentInChildren<Slider>();
-                    Destroy(obj);
-
-                    // Images are matched by sprite name so the component can tint and fade each
-                    // part separately; images without a sprite are skipped.
-                    foreach (Image img in screenObj.GetComponentsInChildren<Image>())
-                    {
-                        if (img == null)
-                            continue;
-                        if (img.sprite == null)
-                            continue;
-                        if (img.sprite.name == null)
-                            continue;
-                        switch (img.sprite.name)
-                        {
-                            case "manaBackground":
-                                soraComponent.backgroundImage = img;
-                                break;
-                            case "manaFill":
-                                soraComponent.fillImage = img;
-                                break;
-                            case "manaText":
-                                soraComponent.manaText = img;
-                                break;
-                        }
-                    }
-
-                    soraComponent.FadeMana(soraComponent.manaFadeDuration);
-                }
-            }
         }
 
         public override void Update()
@@ -188,23 +134,23 @@ namespace EntityStates.Sora
             if (characterMotor.isGrounded && characterMotor.velocity.magnitude > 0.01f)
             {
                 isMovingContainer.animBool = true;
-                NorleNex.PlayableSora.NetServerRequestAnimBool.Invoke(isMovingContainer, thisUser);
+                isMovingContainer.SendToOtherClients();
                 characterDirection.modelAnimator.SetBool("isMoving", true);
             }
             else
             {
                 isMovingContainer.animBool = false;
-                NorleNex.PlayableSora.NetServerRequestAnimBool.Invoke(isMovingContainer, thisUser);
+                isMovingContainer.SendToOtherClients();
                 characterDirection.modelAnimator.SetBool("isMoving", false);
             }
 
             characterDirection.modelAnimator.SetFloat("yVelocity", characterMotor.velocity.y);
             yVelocityContainer.animFloat = characterMotor.velocity.y;
-            NorleNex.PlayableSora.NetServerRequestAnimFloat.Invoke(yVelocityContainer, thisUser);
+            yVelocityContainer.SendToOtherClients();
 
             characterDirection.modelAnimator.SetBool("isGrounded", characterMotor.isGrounded);
             isGroundedContainer.animBool = characterMotor.isGrounded;
-            NorleNex.PlayableSora.NetServerRequestAnimBool.Invoke(isGroundedContainer, thisUser);
+            isGroundedContainer.SendToOtherClients();
         }
 
         public override void FixedUpdate()
@@ -253,11 +199,11 @@ namespace EntityStates.Sora
             if (glidingTrigger)
             {
                 characterDirection.modelAnimator.SetTrigger("startGlide");
-                NorleNex.PlayableSora.NetServerRequestAnimTrigger.Invoke(isGlidingTrigContainer, thisUser);
+                isGlidingTrigContainer.SendToOtherClients();
             }
 
             isGlidingContainer.animBool = glidingBool;
-            NorleNex.PlayableSora.NetServerRequestAnimBool.Invoke(isGlidingContainer, thisUser);
+            isGlidingContainer.SendToOtherClients();
         }
 
         public override void OnExit()

@@ -1,0 +1,110 @@
+// Stand-in for the Unity engine: Component, Behaviour, MonoBehaviour (coroutines, Invoke) and the yield instructions.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        internal bool awoken, onEnabled, started, dying;
+
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
+        internal virtual bool IsEnabled => true;
+        internal bool IsLive => !destroyed && !dying && gameObject.IsLive;
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+    }
+
+    public class Behaviour : Component
+    {
+        private bool on = true;
+
+        public bool enabled
+        {
+            get => on;
+            set
+            {
+                if (on != value)
+                {
+                    on = value;
+                    EngineDriver.Sync(this);
+                }
+            }
+        }
+
+        internal override bool IsEnabled => on;
+        public bool isActiveAndEnabled => onEnabled;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (!gameObject.IsLive || destroyed)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
+            var co = new Coroutine { owner = this };
+            co.stack.Push(routine);
+            EngineDriver.coroutines.Add(co);
+            EngineDriver.Step(co);
+            return co;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && routine.owner == this)
+            {
+                routine.Finish();
+            }
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine co in EngineDriver.coroutines.ToArray())
+            {
+                if (ReferenceEquals(co.owner, this))
+                {
+                    co.Finish();
+                }
+            }
+        }
+
+        public void Invoke(string methodName, float time) => EngineDriver.invokes.Add((this, methodName, Time.time + time));
+
+        public void CancelInvoke(string methodName) => EngineDriver.invokes.RemoveAll(i => ReferenceEquals(i.owner, this) && i.method == methodName);
+    }
+
+    public sealed class Coroutine
+    {
+        internal MonoBehaviour owner;
+        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal object wait;
+        internal float resumeAt;
+        internal int yieldFrame;
+        internal bool done;
+
+        internal void Finish()
+        {
+            done = true;
+            stack.Clear();
+            EngineDriver.coroutines.Remove(this);
+        }
+    }
+
+    public sealed class WaitForSeconds
+    {
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
+    }
+
+    public sealed class WaitForFixedUpdate
+    {
+    }
+}
