@@ -74,7 +74,7 @@ namespace EntityStates.Sora
                 //find cast direction from current movement
                 castVector = base.inputBank.moveVector;
 
-                GameObject thundagaPrefab = PrefabAPI.InstantiateClone(Resources.Load<GameObject>("prefabs/projectiles/electricorbprojectile"), "lightningPrefab");
+                GameObject thundagaPrefab = NorleNex.Assets.LightningProjectile;
 
                 //figure out instance and netuser on entry
                 netTriggerContainer = new ClientAnimatorTriggerContainer();
@@ -180,7 +180,7 @@ namespace EntityStates.Sora
             {
                 if (inputBank.skill2.down)
                     nextState = BufferState.thunder;
-                else if (inputBank.skill4.down)
+                else if (inputBank.skill4.down && skillLocator?.special?.skillDef?.skillName != "Curaga")
                     nextState = BufferState.magnet;
             }
 

@@ -136,7 +136,10 @@ namespace EntityStates.Sora
 			{
 				if (nextState == BufferState.thunder)
 				{
-					outer.SetNextState(new Secondary());
+					if (base.skillLocator?.secondary?.skillDef?.skillName == "Blizzaga")
+						outer.SetNextState(new Blizzaga());
+					else
+						outer.SetNextState(new Secondary());
 					return;
 				}
 				else if (nextState == BufferState.magnet)
