@@ -22,6 +22,7 @@ namespace Example
             "usage: dotnet run --project example -- [--variants S,U,X] [--skin N] [--level N] [step ...]",
             "  --variants S,U,X  secondary, utility and special variant (0 or 1 each: Thundaga/Blizzaga, Quick Run/Firaga, Magnega/Curaga)",
             "  --skin N          0 Final Sora, 1 Christmas Sora, 2 Anti sora",
+            "  --level N         the body's level",
             "  steps: primary|secondary|utility|special|jump[:seconds held], move:x,z, aim:x,y,z, skin:N, wait:seconds",
             "  default steps: " + DefaultSteps,
         };
