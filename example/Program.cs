@@ -19,10 +19,11 @@ namespace Example
         private const string DefaultSteps = "primary:2.4 wait:1 move:1,0 utility wait:1 move:0,0 secondary wait:2 special wait:6 secondary wait:2 special wait:1 jump:1.5 wait:14";
         private static readonly string[] Usage =
         {
-            "usage: dotnet run --project example -- [--variants S,U,X] [--skin N] [--level N] [step ...]",
+            "usage: dotnet run --project example -- [--variants S,U,X] [--skin N] [--level N] [--client] [step ...]",
             "  --variants S,U,X  secondary, utility and special variant (0 or 1 each: Thundaga/Blizzaga, Quick Run/Firaga, Magnega/Curaga)",
             "  --skin N          0 Final Sora, 1 Christmas Sora, 2 Anti sora",
             "  --level N         the body's level",
+            "  --client          the player joins as a remote client (peer 1), not as the host",
             "  steps: primary|secondary|utility|special|jump[:seconds held], move:x,z, aim:x,y,z, skin:N, wait:seconds",
             "  default steps: " + DefaultSteps,
         };
@@ -35,6 +36,7 @@ namespace Example
             int[] variants = { 0, 0, 0, 0 };
             uint skin = 0;
             float level = 1f;
+            bool client = false;
             var steps = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -43,6 +45,7 @@ namespace Example
                     case "--variants": variants = new[] { 0 }.Concat(args[++i].Split(',').Select(int.Parse)).ToArray(); break;
                     case "--skin": skin = uint.Parse(args[++i]); break;
                     case "--level": level = Num(args[++i]); break;
+                    case "--client": client = true; break;
                     case "--help": Console.WriteLine(string.Join(Environment.NewLine, Usage)); return 0;
                     default: steps.Add(args[i]); break;
                 }
@@ -67,7 +70,9 @@ namespace Example
             Console.WriteLine();
             Console.WriteLine("== Stage ==");
             GameSession.CreateStage();
-            player = GameSession.SpawnPlayer(survivor, variants, skin, Vector3.zero);
+            // A remote client owns its body, so the body's states run on that peer and its messages go through the host.
+            int peer = client ? NetworkPeers.AddClient() : NetworkPeers.Host;
+            NetworkPeers.AsClient(peer, () => player = GameSession.SpawnPlayer(survivor, variants, skin, Vector3.zero));
             player.level = level;
             var monsters = new[] { (new Vector3(0f, 0f, 4f), false), (new Vector3(3f, 0f, 8f), false), (new Vector3(-6f, 0f, 12f), false), (new Vector3(6f, 0f, -6f), true) };
             for (int i = 0; i < monsters.Length; i++)
@@ -76,7 +81,7 @@ namespace Example
                 monster.gameObject.name = monsters[i].Item2 ? "Boss" : "Monster" + (i + 1);
             }
             EngineDriver.Tick();
-            Console.WriteLine($"Spawned {player.name} (loadout {string.Join("/", Loadout())}, skin {skin}, level {level}) and 4 monsters");
+            Console.WriteLine($"Spawned {player.name} for peer {peer} (loadout {string.Join("/", Loadout())}, skin {skin}, level {level}) and 4 monsters");
             PrintStatus();
 
             foreach (string step in steps)

@@ -50,7 +50,7 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = this };
+            var co = new Coroutine { owner = this, peer = UnityEngine.Networking.NetworkPeers.current };
             co.stack.Push(routine);
             EngineDriver.coroutines.Add(co);
             EngineDriver.Step(co);
@@ -84,6 +84,8 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal MonoBehaviour owner;
+        // The peer whose process started it: it resumes there.
+        internal int peer;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal float resumeAt;

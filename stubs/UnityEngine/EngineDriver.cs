@@ -241,7 +241,8 @@ namespace UnityEngine
                 bool more;
                 try
                 {
-                    more = top.MoveNext();
+                    more = false;
+                    UnityEngine.Networking.NetworkPeers.AsPeer(co.peer, () => more = top.MoveNext());
                 }
                 catch (Exception e)
                 {
