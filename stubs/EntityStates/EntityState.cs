@@ -29,20 +29,20 @@ namespace EntityStates
 
     public class EntityState
     {
-        protected internal float fixedAge, age;
+        protected float fixedAge;
 
         public EntityStateMachine outer { get; internal set; }
 
-        protected internal GameObject gameObject => outer.gameObject;
-        protected internal Transform transform => outer.transform;
-        protected internal bool isAuthority => outer != null && Util.HasEffectiveAuthority(outer.gameObject);
-        protected internal CharacterBody characterBody => outer.commonBody;
-        protected internal CharacterMotor characterMotor => outer.commonMotor;
-        protected internal CharacterDirection characterDirection => outer.commonDirection;
-        protected internal InputBankTest inputBank => outer.commonInputBank;
-        protected internal SkillLocator skillLocator => outer.commonSkillLocator;
-        protected internal TeamComponent teamComponent => outer.commonTeam;
-        protected internal HealthComponent healthComponent => outer.commonHealth;
+        protected GameObject gameObject => outer.gameObject;
+        protected Transform transform => outer.transform;
+        protected bool isAuthority => outer != null && Util.HasEffectiveAuthority(outer.gameObject);
+        protected CharacterBody characterBody => outer.commonBody;
+        protected CharacterMotor characterMotor => outer.commonMotor;
+        protected CharacterDirection characterDirection => outer.commonDirection;
+        protected InputBankTest inputBank => outer.commonInputBank;
+        protected SkillLocator skillLocator => outer.commonSkillLocator;
+        protected TeamComponent teamComponent => outer.commonTeam;
+        protected HealthComponent healthComponent => outer.commonHealth;
 
         public virtual void OnEnter()
         {
@@ -54,13 +54,13 @@ namespace EntityStates
 
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
 
-        public virtual void Update() => age += Time.deltaTime;
+        public virtual void Update()
+        {
+        }
 
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         protected T GetComponent<T>() where T : Component => outer.GetComponent<T>();
-
-        protected static void Destroy(Object obj) => Object.Destroy(obj);
     }
 
     public class BaseState : EntityState

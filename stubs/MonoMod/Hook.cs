@@ -44,7 +44,7 @@ namespace MonoMod.RuntimeDetour
             Delegate orig = Delegate.CreateDelegate(hooks[0].origType, original);
             for (int i = 1; i < hooks.Length; i++)
             {
-                orig = Delegate.CreateDelegate(hooks[i].origType, new Link<TSelf, TRet>(hooks[i - 1].to, orig), typeof(Link<TSelf, TRet>).GetMethod("Invoke"));
+                orig = Delegate.CreateDelegate(hooks[i].origType, new Link<TSelf, TRet>(hooks[i - 1].to, orig), typeof(Link<TSelf, TRet>).GetMethod("Invoke", BindingFlags.Instance | BindingFlags.NonPublic));
             }
             return Link<TSelf, TRet>.Call(hooks[hooks.Length - 1].to, orig, self);
         }
@@ -53,13 +53,13 @@ namespace MonoMod.RuntimeDetour
         {
             private readonly Delegate to, orig;
 
-            public Link(Delegate to, Delegate orig)
+            internal Link(Delegate to, Delegate orig)
             {
                 this.to = to;
                 this.orig = orig;
             }
 
-            public TRet Invoke(TSelf self) => Call(to, orig, self);
+            internal TRet Invoke(TSelf self) => Call(to, orig, self);
 
             internal static TRet Call(Delegate to, Delegate orig, TSelf self)
             {

@@ -22,8 +22,6 @@ namespace R2API.Networking
         // (message type, destination, sending peer, receiving peer), raised as each copy is delivered.
         internal static event Action<Type, NetworkDestination, int, int> delivered;
 
-        internal static bool IsRegistered(Type type) => registered.Contains(type);
-
         public static void RegisterMessageType<T>() where T : INetMessage, new() => registered.Add(typeof(T));
 
         internal static void Send(INetMessage message, NetworkDestination destination)

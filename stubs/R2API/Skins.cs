@@ -25,19 +25,10 @@ namespace R2API
         {
             SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
             skinParams.name = info.Name + "Params";
-            skinParams.rendererInfos = info.RendererInfos ?? new CharacterModel.RendererInfo[0];
-            skinParams.meshReplacements = info.MeshReplacements ?? new SkinDefParams.MeshReplacement[0];
-            skinParams.gameObjectActivations = info.GameObjectActivations ?? new SkinDefParams.GameObjectActivation[0];
-            skinParams.projectileGhostReplacements = info.ProjectileGhostReplacements ?? new SkinDefParams.ProjectileGhostReplacement[0];
-            skinParams.minionSkinReplacements = info.MinionSkinReplacements ?? new SkinDefParams.MinionSkinReplacement[0];
 
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
             skin.name = info.Name;
             skin.nameToken = info.NameToken;
-            skin.rootObject = info.RootObject;
-            skin.icon = info.Icon;
-            skin.unlockableDef = info.UnlockableDef;
-            skin.baseSkins = info.BaseSkins ?? new SkinDef[0];
             skin.skinDefParams = skinParams;
             return skin;
         }

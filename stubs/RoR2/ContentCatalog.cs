@@ -40,8 +40,6 @@ namespace RoR2
         private static GameObject[] bodyPrefabs = new GameObject[0];
         private static readonly Dictionary<string, BodyIndex> nameToIndex = new Dictionary<string, BodyIndex>();
 
-        internal static int bodyCount => bodyPrefabs.Length;
-
         public static BodyIndex FindBodyIndex(string bodyName)
         {
             return bodyName != null && nameToIndex.TryGetValue(bodyName, out BodyIndex index) ? index : BodyIndex.None;
@@ -50,12 +48,6 @@ namespace RoR2
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
         {
             return (uint)bodyIndex < (uint)bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
-        }
-
-        internal static string GetBodyName(BodyIndex bodyIndex)
-        {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab != null ? prefab.name : null;
         }
 
         // The game's catalog start, run through the On.RoR2.BodyCatalog.Init handlers.
@@ -96,9 +88,9 @@ namespace RoR2
 
         public static LocalUser GetFirstLocalUser() => localUsers.Count > 0 ? localUsers[0] : null;
 
-        internal static LocalUser AddLocalUser(string profileName)
+        internal static LocalUser AddLocalUser()
         {
-            var user = new LocalUser { userProfile = new UserProfile { name = profileName } };
+            var user = new LocalUser { userProfile = new UserProfile() };
             localUsers.Add(user);
             return user;
         }
@@ -110,12 +102,10 @@ namespace RoR2
     {
         public UserProfile userProfile { get; internal set; }
         internal NetworkUser currentNetworkUser;
-        internal GameObject cachedBodyObject;
     }
 
     public class UserProfile
     {
-        internal string name;
         private SurvivorDef survivorPreference;
 
         public SurvivorDef GetSurvivorPreference() => survivorPreference;
@@ -167,14 +157,12 @@ namespace RoR2
             internal readonly string name;
             internal readonly bool isFolder;
             internal readonly Node parent;
-            internal readonly List<Node> children = new List<Node>();
 
             public Node(string name, bool isFolder, Node parent = null)
             {
                 this.name = name;
                 this.isFolder = isFolder;
                 this.parent = parent;
-                parent?.children.Add(this);
             }
         }
     }

@@ -1,5 +1,4 @@
 // Stand-in for the game's character model content: CharacterModel and its displays, skins, item display rules, Inventory.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -24,18 +23,10 @@ namespace RoR2
         internal KeyItemIndex keyItemIndex = KeyItemIndex.None;
         internal int version;
 
-        internal void GiveItem(string itemName, int count = 1)
+        internal void GiveItem(string itemName)
         {
             itemStacks.TryGetValue(itemName, out int stack);
-            stack = Math.Max(0, stack + count);
-            if (stack == 0)
-            {
-                itemStacks.Remove(itemName);
-            }
-            else
-            {
-                itemStacks[itemName] = stack;
-            }
+            itemStacks[itemName] = stack + 1;
             version++;
         }
 
@@ -56,8 +47,6 @@ namespace RoR2
     {
         public struct RendererInfo
         {
-            internal Renderer renderer;
-            internal Material defaultMaterial;
         }
 
         public struct LightInfo
@@ -69,7 +58,6 @@ namespace RoR2
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         private SkinnedMeshRenderer mainSkinnedMeshRenderer;
-        internal RendererInfo[] baseRendererInfos = new RendererInfo[0];
         internal readonly List<GameObject> shownDisplays = new List<GameObject>();
         private Inventory watched;
         private int seenVersion = -1;
@@ -169,48 +157,24 @@ namespace RoR2
                 return;
             }
             currentSkinIndex = skinIndex;
-            if (skins[skinIndex] != null)
-            {
-                skins[skinIndex].Apply(gameObject);
-            }
         }
     }
 
     public class SkinDef : ScriptableObject
     {
         internal string nameToken;
-        internal GameObject rootObject;
-        internal Sprite icon;
-        internal SkinDef[] baseSkins = new SkinDef[0];
-        internal UnlockableDef unlockableDef;
 
         public SkinDefParams skinDefParams { get; internal set; }
-
-        internal void Apply(GameObject model)
-        {
-            foreach (SkinDef baseSkin in baseSkins.Where(s => s != null && s != this))
-            {
-                baseSkin.Apply(model);
-            }
-            if (skinDefParams != null)
-            {
-                skinDefParams.Apply(rootObject != null ? rootObject : model, model);
-            }
-        }
     }
 
     public class SkinDefParams : ScriptableObject
     {
         public struct MeshReplacement
         {
-            internal Renderer renderer;
-            internal Mesh mesh;
         }
 
         public struct GameObjectActivation
         {
-            internal GameObject gameObject;
-            internal bool shouldActivate;
         }
 
         public struct ProjectileGhostReplacement
@@ -221,80 +185,7 @@ namespace RoR2
         {
         }
 
-        internal CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
-        internal MeshReplacement[] meshReplacements = new MeshReplacement[0];
-        internal GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
-        internal ProjectileGhostReplacement[] projectileGhostReplacements = new ProjectileGhostReplacement[0];
-        internal MinionSkinReplacement[] minionSkinReplacements = new MinionSkinReplacement[0];
-
         public CharacterModel.LightInfo[] lightReplacements { get; set; }
-
-        // Objects are named relative to the skin's root object; they are found at the same place under the model.
-        internal void Apply(GameObject root, GameObject model)
-        {
-            CharacterModel characterModel = model.GetComponent<CharacterModel>();
-            if (characterModel != null && rendererInfos.Length > 0)
-            {
-                characterModel.baseRendererInfos = rendererInfos.Select(info => new CharacterModel.RendererInfo
-                {
-                    renderer = Map(root, model, info.renderer),
-                    defaultMaterial = info.defaultMaterial
-                }).ToArray();
-                foreach (CharacterModel.RendererInfo info in characterModel.baseRendererInfos.Where(i => i.renderer != null))
-                {
-                    info.renderer.sharedMaterial = info.defaultMaterial;
-                }
-            }
-            foreach (GameObjectActivation activation in gameObjectActivations)
-            {
-                Transform target = MapTransform(root.transform, model.transform, activation.gameObject != null ? activation.gameObject.transform : null);
-                if (target != null)
-                {
-                    target.gameObject.SetActive(activation.shouldActivate);
-                }
-            }
-            foreach (MeshReplacement replacement in meshReplacements)
-            {
-                if (Map(root, model, replacement.renderer) is SkinnedMeshRenderer skinned)
-                {
-                    skinned.sharedMesh = replacement.mesh;
-                }
-            }
-        }
-
-        private static T Map<T>(GameObject root, GameObject model, T component) where T : Component
-        {
-            Transform target = MapTransform(root.transform, model.transform, component != null ? component.transform : null);
-            return target != null ? (T)target.gameObject.GetComponent(component.GetType()) : null;
-        }
-
-        private static Transform MapTransform(Transform root, Transform model, Transform t)
-        {
-            var path = new Stack<int>();
-            for (; t != null && t != root; t = t.parent)
-            {
-                Transform parent = t.parent;
-                int index = 0;
-                while (parent != null && parent.GetChild(index) != t)
-                {
-                    index++;
-                }
-                path.Push(index);
-            }
-            if (t == null)
-            {
-                return null;
-            }
-            foreach (int index in path)
-            {
-                if (index >= model.childCount)
-                {
-                    return null;
-                }
-                model = model.GetChild(index);
-            }
-            return model;
-        }
     }
 
     public class ItemDisplayRuleSet : ScriptableObject

@@ -17,7 +17,7 @@ namespace RoR2
         internal static IReadOnlyList<SurvivorDef> Survivors => ContentAddition.survivorDefs;
         internal static GameObject CharacterSelectDisplay { get; private set; }
         internal static HUD Hud { get; private set; }
-        internal static LocalUser LocalUser => LocalUserManager.GetFirstLocalUser() ?? LocalUserManager.AddLocalUser("Host");
+        internal static LocalUser LocalUser => LocalUserManager.GetFirstLocalUser() ?? LocalUserManager.AddLocalUser();
 
         // The game's own survivor, for character select and the platform activity.
         internal static SurvivorDef Commando
@@ -71,7 +71,7 @@ namespace RoR2
         }
 
         // Shows the survivor's display with the given skin and makes it the local user's choice.
-        internal static GameObject ShowCharacterSelect(SurvivorDef survivor, int skinIndex = 0)
+        internal static GameObject ShowCharacterSelect(SurvivorDef survivor, int skinIndex)
         {
             LocalUser.userProfile.SetSurvivorPreference(survivor);
             if (CharacterSelectDisplay != null)
@@ -130,7 +130,6 @@ namespace RoR2
                 NetworkServer.Spawn(userObject);
             }
             user.currentNetworkUser.bodyObject = bodyObject;
-            user.cachedBodyObject = bodyObject;
 
             if (Hud == null)
             {

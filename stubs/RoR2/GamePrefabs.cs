@@ -24,7 +24,7 @@ namespace RoR2
         {
             (new[] { CommandoBodyKey, "Prefabs/CharacterBodies/CommandoBody" },
                 () => Body("CommandoBody", "mdlCommandoDualies", TeamIndex.Player, 110f, 33f, 12f, new[] { "FirePistol", "FireFMJ", "Roll", "Barrage" })),
-            (new[] { MonsterBodyKey, "Prefabs/CharacterBodies/LemurianBody" },
+            (new[] { MonsterBodyKey },
                 () => Body("LemurianBody", "mdlLemurian", TeamIndex.Monster, 80f, 24f, 11f, new[] { "Bite", "Fireball", "Dodge", "Roar" })),
             (new[] { "RoR2/Base/Commando/CommandoDisplay.prefab", "Prefabs/CharacterDisplays/CommandoDisplay" }, Display),
             (new[] { "RoR2/Base/LemurianBruiser/LemurianBigFireball.prefab", "Prefabs/Projectiles/LemurianBigFireball" }, Fireball),
@@ -92,13 +92,13 @@ namespace RoR2
             locator.special = Slot(root, skills[3], "Weapon", 9f);
             EntityStateMachine bodyMachine = Machine(root, "Body", typeof(GenericCharacterMain));
             EntityStateMachine weaponMachine = Machine(root, "Weapon", typeof(Idle));
-            root.AddComponent<NetworkStateMachine>().machines = new[] { bodyMachine, weaponMachine };
+            root.AddComponent<NetworkStateMachine>().stateMachines = new[] { bodyMachine, weaponMachine };
             var stateOnHurt = root.AddComponent<SetStateOnHurt>();
             stateOnHurt.targetStateMachine = bodyMachine;
             stateOnHurt.idleStateMachine = new[] { weaponMachine };
             root.AddComponent<CharacterMotor>();
             root.AddComponent<KinematicCharacterMotor>();
-            root.AddComponent<Rigidbody>().isKinematic = true;
+            root.AddComponent<Rigidbody>();
 
             GameObject modelBase = Child(root, "ModelBase");
             GameObject model = Child(modelBase, modelName);

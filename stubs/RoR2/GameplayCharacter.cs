@@ -45,8 +45,8 @@ namespace RoR2
         public bool isBoss { get; internal set; }
         public bool isElite { get; internal set; }
         public bool isSprinting { get; set; }
-        public float radius { get; internal set; } = 1f;
-        public CharacterMaster master { get; internal set; }
+        public float radius { get; } = 1f;
+        public CharacterMaster master { get; }
 
         internal float maxHealth => baseMaxHealth + levelMaxHealth * (level - 1f);
         internal float regen => baseRegen + levelRegen * (level - 1f);
@@ -307,7 +307,7 @@ namespace RoR2
             CharacterMotor motor = GetComponent<CharacterMotor>();
             if (motor != null)
             {
-                motor.velocity += damageInfo.force / motor.mass;
+                motor.velocity += Vector3.Divide(damageInfo.force, motor.mass);
             }
             damageTaken?.Invoke(this, damageInfo, amount);
             if (hp <= 0f)

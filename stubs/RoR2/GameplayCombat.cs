@@ -15,7 +15,6 @@ namespace RoR2
         public bool crit;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
     }
 
     public enum DamageColorIndex : byte
@@ -60,7 +59,6 @@ namespace RoR2
 
     public enum BuffIndex
     {
-        None = -1
     }
 
     public class BuffDef : ScriptableObject
@@ -119,15 +117,14 @@ namespace RoR2
 
         public struct Result
         {
-            public int hitCount;
             public HitPoint[] hitPoints;
         }
 
         public struct HitPoint
         {
             public HurtBox hurtBox;
-            public Vector3 hitPosition;
-            public float distanceSqr;
+            internal Vector3 hitPosition;
+            internal float distanceSqr;
         }
 
         public Result Fire()
@@ -166,7 +163,6 @@ namespace RoR2
                     position = hit.hitPosition,
                     force = ((hit.hitPosition - position).normalized * baseForce + bonusForce) * scale,
                     procCoefficient = procCoefficient,
-                    procChainMask = procChainMask,
                     damageColorIndex = damageColorIndex,
                     damageType = damageType
                 };
@@ -175,7 +171,7 @@ namespace RoR2
                 GlobalEventManager.instance.OnHitEnemy(info, victim);
                 GlobalEventManager.instance.OnHitAll(info, victim);
             }
-            return new Result { hitCount = hits.Length, hitPoints = hits };
+            return new Result { hitPoints = hits };
         }
 
         private float Falloff(float distance)

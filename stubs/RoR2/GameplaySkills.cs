@@ -110,13 +110,7 @@ namespace RoR2
 
     public class NetworkStateMachine : NetworkBehaviour
     {
-        private EntityStateMachine[] stateMachines;
-
-        internal EntityStateMachine[] machines
-        {
-            get => stateMachines ?? Array.Empty<EntityStateMachine>();
-            set => stateMachines = value;
-        }
+        internal EntityStateMachine[] stateMachines;
     }
 
     public class SkillLocator : MonoBehaviour

@@ -30,7 +30,7 @@ namespace RoR2
         // The nearest hit along the ray that is not one of the body's own colliders.
         public static bool CharacterRaycast(GameObject bodyObject, Ray ray, out RaycastHit hitInfo, float maxDistance, LayerMask layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            foreach (RaycastHit hit in Physics.RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction))
+            foreach (RaycastHit hit in Physics.RaycastAll(ray.origin, ray.direction, maxDistance, layerMask))
             {
                 if (bodyObject == null || hit.collider == null || hit.collider.transform.root != bodyObject.transform.root)
                 {

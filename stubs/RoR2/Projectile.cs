@@ -114,7 +114,6 @@ namespace RoR2.Projectile
     public class ProjectileSingleTargetImpact : MonoBehaviour
     {
         internal GameObject impactEffect;
-        internal bool destroyOnWorld = true;
         private Vector3 lastPosition;
         private bool done;
 
@@ -125,7 +124,7 @@ namespace RoR2.Projectile
         {
             int touched = ProjectileCollision.Check(this, lastPosition, out Vector3 point, out HurtBox target);
             lastPosition = transform.position;
-            if (done || touched == ProjectileCollision.None || (touched == ProjectileCollision.World && !destroyOnWorld))
+            if (done || touched == ProjectileCollision.None)
             {
                 return;
             }

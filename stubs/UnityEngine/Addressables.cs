@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's asset loading: Addressables (served by the game's prefabs), AssetReferenceT, Resources.
+// Stand-in for the Unity engine's asset loading: Addressables (served by the game's prefabs) and AssetReferenceT.
 namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
@@ -17,13 +17,5 @@ namespace UnityEngine.AddressableAssets
     {
         internal readonly string AssetGUID;
         public AssetReferenceT(string guid) => AssetGUID = guid;
-    }
-}
-
-namespace UnityEngine
-{
-    public static class Resources
-    {
-        public static T Load<T>(string path) where T : Object => null;
     }
 }

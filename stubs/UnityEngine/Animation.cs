@@ -25,7 +25,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => parameters[name] = value;
         public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => parameters[name] = value;
-        internal float GetFloat(string name) => parameters.TryGetValue(name, out object v) && v is float f ? f : 0;
     }
 
     public class RuntimeAnimatorController : Object

@@ -3,16 +3,15 @@
 //   bundle <name>               the first line
 //   <Type> <path>               an asset of that engine type (Texture2D, Sprite, Material, Mesh, AnimationClip, ...)
 //     name = <name>             default: the file name of <path> without extension
-//     <member> = <value>        a field or property of the asset (any access level)
+//     <member> = <value>        a field or writable property of the asset (any access level)
 //   Material: shader = <built-in shader name>, keyword = <KEYWORD>, _Prop = <float> | <r g b [a]> | @<texture>
-//   GameObject (a prefab):      <member> = <value> of the object or else of its transform (active = false deactivates)
+//   GameObject (a prefab):      <member> = <value> of the object or else of its transform
 //     child <name>              a child object with its own block
 //     <ComponentType>           a component with a block of <member> = <value>
-//   Values: numbers, true/false, enum names, null, "x y z" for vectors, colours and rects, @<asset name or path> for a
-//   reference to another asset of the bundle, and lists separated by ','.
+//   Values: numbers, true/false, enum names, "x y z" for vectors, colours and rects, @<asset name or path> for a
+//   reference to another asset of the bundle, and arrays separated by ','.
 // Assets are built on first load and cached; names and paths match ignoring case.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -224,14 +223,7 @@ namespace UnityEngine
                 }
                 else if (n.text.Contains("="))
                 {
-                    if (Key(n) == "active")
-                    {
-                        go.SetActive((bool)Convert(Value(n), typeof(bool), n));
-                    }
-                    else
-                    {
-                        SetMember(FindMember(go.GetType(), Key(n)) != null ? (object)go : go.transform, n);
-                    }
+                    SetMember(FindMember(go.GetType(), Key(n)) != null ? (object)go : go.transform, n);
                 }
                 else
                 {
@@ -256,24 +248,10 @@ namespace UnityEngine
                 return;
             }
             var p = (PropertyInfo)member;
-            object value = Convert(Value(n), p.PropertyType, n);
-            if (p.SetMethod != null)
-            {
-                p.SetValue(target, value);
-            }
-            else
-            {
-                Need(p.GetValue(target) is IList list && !list.IsFixedSize, n, $"'{p.Name}' cannot be written");
-                var items = (IList)p.GetValue(target);
-                items.Clear();
-                foreach (object item in (IList)value)
-                {
-                    items.Add(item);
-                }
-            }
+            p.SetValue(target, Convert(Value(n), p.PropertyType, n));
         }
 
-        // A field, a writable property, the backing field of a read-only auto-property, or a read-only list property.
+        // A field or a writable property.
         private static MemberInfo FindMember(Type type, string key)
         {
             for (Type t = type; t != null; t = t.BaseType)
@@ -284,9 +262,9 @@ namespace UnityEngine
                     return field;
                 }
                 PropertyInfo prop = t.GetProperty(key, Members);
-                if (prop != null)
+                if (prop != null && prop.SetMethod != null)
                 {
-                    return prop.SetMethod != null ? prop : (MemberInfo)t.GetField($"<{key}>k__BackingField", Members) ?? prop;
+                    return prop;
                 }
             }
             return null;
@@ -294,10 +272,6 @@ namespace UnityEngine
 
         private object Convert(string s, Type t, Node n)
         {
-            if (s == "null" && !t.IsValueType)
-            {
-                return null;
-            }
             try
             {
                 if (t == typeof(string))
@@ -317,24 +291,15 @@ namespace UnityEngine
             {
                 throw new FormatException($"line {n.line}: '{s}' is no {t.Name}");
             }
-            Type item = t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
-            if (item != null)
+            if (t.IsArray)
             {
                 string[] parts = s.Length == 0 ? new string[0] : s.Split(',').Select(x => x.Trim()).ToArray();
-                IList list = t.IsArray ? Array.CreateInstance(item, parts.Length) : (IList)Activator.CreateInstance(t);
+                Array array = Array.CreateInstance(t.GetElementType(), parts.Length);
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    object v = Convert(parts[i], item, n);
-                    if (t.IsArray)
-                    {
-                        list[i] = v;
-                    }
-                    else
-                    {
-                        list.Add(v);
-                    }
+                    array.SetValue(Convert(parts[i], t.GetElementType(), n), i);
                 }
-                return list;
+                return array;
             }
             if (typeof(Object).IsAssignableFrom(t))
             {

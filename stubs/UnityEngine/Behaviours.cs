@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: Component, Behaviour, MonoBehaviour (coroutines, Invoke) and the yield instructions.
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,7 +9,6 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        internal virtual bool IsEnabled => true;
         internal bool IsLive => !destroyed && !dying && gameObject.IsLive;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -22,22 +20,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool on = true;
-
-        public bool enabled
-        {
-            get => on;
-            set
-            {
-                if (on != value)
-                {
-                    on = value;
-                    EngineDriver.Sync(this);
-                }
-            }
-        }
-
-        internal override bool IsEnabled => on;
         public bool isActiveAndEnabled => onEnabled;
     }
 
@@ -50,8 +32,7 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = this, peer = UnityEngine.Networking.NetworkPeers.current };
-            co.stack.Push(routine);
+            var co = new Coroutine { owner = this, peer = UnityEngine.Networking.NetworkPeers.current, routine = routine };
             EngineDriver.coroutines.Add(co);
             EngineDriver.Step(co);
             return co;
@@ -86,7 +67,7 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         // The peer whose process started it: it resumes there.
         internal int peer;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal object wait;
         internal float resumeAt;
         internal int yieldFrame;
@@ -95,7 +76,6 @@ namespace UnityEngine
         internal void Finish()
         {
             done = true;
-            stack.Clear();
             EngineDriver.coroutines.Remove(this);
         }
     }

@@ -51,7 +51,6 @@ namespace UnityEngine
             foreach (Coroutine co in coroutines.ToArray())
             {
                 bool ready = co.wait is WaitForSeconds ? Time.time >= co.resumeAt - Eps && co.yieldFrame < Time.frameCount
-                    : co.wait is Coroutine other ? other.done
                     : !(co.wait is WaitForFixedUpdate) && co.yieldFrame < Time.frameCount;
                 if (!co.done && ready)
                 {
@@ -75,24 +74,6 @@ namespace UnityEngine
             {
                 Tick();
             }
-        }
-
-        internal static void Reset()
-        {
-            foreach (GameObject g in all.ToArray())
-            {
-                if (!g.destroyed && g.tf.parentTf == null && !g.IsPrefab)
-                {
-                    DestroyNow(g);
-                }
-            }
-            all.RemoveAll(g => g.destroyed);
-            coroutines.Clear();
-            invokes.Clear();
-            pendingDestroy.Clear();
-            Time.frameCount = 0;
-            Time.time = 0;
-            Random.Reseed();
         }
 
         private static void EndOfFrame()
@@ -144,7 +125,7 @@ namespace UnityEngine
                 c.awoken = true;
                 Send(c, Awake);
             }
-            bool on = c.IsLive && c.IsEnabled;
+            bool on = c.IsLive;
             if (on && !c.onEnabled)
             {
                 c.onEnabled = true;
@@ -216,10 +197,7 @@ namespace UnityEngine
             }
             try
             {
-                if (m.Invoke(c, null) is IEnumerator routine && c is MonoBehaviour mb)
-                {
-                    mb.StartCoroutine(routine);
-                }
+                m.Invoke(c, null);
             }
             catch (TargetInvocationException e)
             {
@@ -227,51 +205,34 @@ namespace UnityEngine
             }
         }
 
-        // Runs a coroutine until its next yield; a yielded IEnumerator runs nested to completion first.
+        // Runs a coroutine until its next yield.
         internal static void Step(Coroutine co)
         {
-            while (!co.done)
+            bool more = false;
+            try
             {
-                if (co.stack.Count == 0)
-                {
-                    co.Finish();
-                    return;
-                }
-                IEnumerator top = co.stack.Peek();
-                bool more;
-                try
-                {
-                    more = false;
-                    UnityEngine.Networking.NetworkPeers.AsPeer(co.peer, () => more = top.MoveNext());
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                    co.Finish();
-                    return;
-                }
-                if (co.done)
-                {
-                    return;
-                }
-                if (!more)
-                {
-                    co.stack.Pop();
-                    continue;
-                }
-                object y = top.Current;
-                if (y is IEnumerator nested)
-                {
-                    co.stack.Push(nested);
-                    continue;
-                }
-                co.wait = y;
-                co.yieldFrame = Time.frameCount;
-                if (y is WaitForSeconds w)
-                {
-                    co.resumeAt = Time.time + w.seconds;
-                }
+                UnityEngine.Networking.NetworkPeers.AsPeer(co.peer, () => more = co.routine.MoveNext());
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                co.Finish();
                 return;
+            }
+            if (co.done)
+            {
+                return;
+            }
+            if (!more)
+            {
+                co.Finish();
+                return;
+            }
+            co.wait = co.routine.Current;
+            co.yieldFrame = Time.frameCount;
+            if (co.wait is WaitForSeconds w)
+            {
+                co.resumeAt = Time.time + w.seconds;
             }
         }
 
@@ -337,20 +298,14 @@ namespace UnityEngine
             coroutines.RemoveAll(co => ReferenceEquals(co.owner, c) && (co.done = true));
         }
 
-        // Instantiate: clones a GameObject hierarchy (or an asset), remapping references into the copied hierarchy.
+        // Instantiate: clones a GameObject hierarchy, remapping references into the copied hierarchy.
         internal static Object Clone(Object original, string newName, bool asPrefab, (Vector3 pos, Quaternion rot)? place)
         {
             if (Object.IsNull(original))
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
-            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-            if (src == null)
-            {
-                Object copy = original.ShallowCopy();
-                copy.name = newName ?? original.name + "(Clone)";
-                return copy;
-            }
+            var src = (GameObject)original;
             var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component, Component)>();
             GameObject root = CopyTree(src, null, map, pairs);
@@ -363,7 +318,7 @@ namespace UnityEngine
             root.tf.position = place?.pos ?? src.tf.position;
             root.tf.rotation = place?.rot ?? src.tf.rotation;
             SyncTree(root);
-            return map[original];
+            return root;
         }
 
         private static GameObject CopyTree(GameObject src, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> pairs)

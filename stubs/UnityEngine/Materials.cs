@@ -79,8 +79,6 @@ namespace UnityEngine
 
         internal Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
         internal Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
-        internal float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
-        internal bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class Mesh : Object

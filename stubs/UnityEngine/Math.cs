@@ -12,15 +12,13 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
-
-        internal static Vector2 zero => new Vector2(0, 0);
-        internal static Vector2 one => new Vector2(1, 1);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
     {
-        public float x, y, z;
+        internal float x;
+        public float y;
+        internal float z;
 
         public Vector3(float x, float y, float z)
         {
@@ -33,7 +31,6 @@ namespace UnityEngine
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
-        public static Vector3 left => new Vector3(-1, 0, 0);
         internal static Vector3 right => new Vector3(1, 0, 0);
         internal static Vector3 forward => new Vector3(0, 0, 1);
 
@@ -56,13 +53,7 @@ namespace UnityEngine
         internal static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         internal static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        internal static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => n.sqrMagnitude < 1e-12f ? v : v - n * (Dot(v, n) / n.sqrMagnitude);
-
-        internal static float Angle(Vector3 a, Vector3 b)
-        {
-            float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
-            return d < 1e-15f ? 0 : (float)(Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * 180 / Math.PI);
-        }
+        internal static Vector3 Divide(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
         // Interpolates direction by angle and magnitude linearly, as the engine does.
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
@@ -91,10 +82,7 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
@@ -123,10 +111,6 @@ namespace UnityEngine
             float s = (float)Math.Sin(h);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
         }
-
-        // Rotation order Z, then X, then Y, as the engine applies Euler angles.
-        internal static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        internal static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         internal static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -189,14 +173,13 @@ namespace UnityEngine
 
         internal Vector3 forward => Rotate(Vector3.forward);
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+        internal static Quaternion Multiply(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
 
         public static Vector3 operator *(Quaternion q, Vector3 v) => q.Rotate(v);
-        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
     }
 
     public struct Color
@@ -243,7 +226,6 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        internal Vector3 size => extents * 2;
         internal Vector3 min => center - extents;
         internal Vector3 max => center + extents;
 
@@ -254,12 +236,6 @@ namespace UnityEngine
             hi = new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z));
             center = (lo + hi) * 0.5f;
             extents = (hi - lo) * 0.5f;
-        }
-
-        internal bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
         }
 
         public Vector3 ClosestPoint(Vector3 p)
@@ -286,7 +262,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        internal Vector3 normal;
         internal Collider collider;
         public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
@@ -319,9 +294,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random rng = new System.Random(1234);
-        internal static void Reseed(int seed = 1234) => rng = new System.Random(seed);
+        private static readonly System.Random rng = new System.Random(1234);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        internal static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }
 }

@@ -39,14 +39,6 @@ namespace UnityEngine.Networking
             return nextPeer++;
         }
 
-        internal static void RemoveClient(int peer)
-        {
-            if (peer != Host)
-            {
-                clients.Remove(peer);
-            }
-        }
-
         internal static void AsClient(int peer, Action action) => AsPeer(peer, action);
 
         // Runs the action as the given peer: NetworkServer.active is true only for the host.
@@ -98,7 +90,6 @@ namespace UnityEngine.Networking
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
         public override bool Equals(object o) => o is NetworkInstanceId other && other.value == value;
         public override int GetHashCode() => (int)value;
-        public override string ToString() => value.ToString();
     }
 
     public class NetworkIdentity : MonoBehaviour

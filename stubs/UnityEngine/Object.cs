@@ -34,13 +34,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        internal Object ShallowCopy()
-        {
-            var copy = (Object)MemberwiseClone();
-            copy.destroyed = false;
-            return copy;
-        }
-
         internal static bool IsNull(Object o) => (object)o == null || o.destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -68,16 +61,11 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) => EngineDriver.DestroyLater(obj, t);
         public static void DestroyImmediate(Object obj) => EngineDriver.DestroyNow(obj);
 
-        public static T[] FindObjectsOfType<T>() where T : Object
+        internal static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = new List<T>();
             foreach (GameObject go in EngineDriver.Scene())
             {
-                if (go is T g)
-                {
-                    found.Add(g);
-                    continue;
-                }
                 foreach (Component c in go.components)
                 {
                     if (c is T t && !c.destroyed)
@@ -98,7 +86,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float fixedDeltaTime { get; internal set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static float deltaTime { get; internal set; } = 0.02f;
         internal static float time { get; set; }
         internal static int frameCount { get; set; }

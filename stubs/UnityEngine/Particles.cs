@@ -38,8 +38,7 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode
     {
         Hierarchy,
-        Local,
-        Shape
+        Local
     }
 
     public class ParticleSystem : Component
@@ -58,8 +57,6 @@ namespace UnityEngine
         internal bool shapeEnabled = true;
         internal ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
         internal SkinnedMeshRenderer shapeSkinnedMeshRenderer;
-        internal MeshRenderer shapeMeshRenderer;
-        internal Mesh shapeMesh;
         internal float shapeRadius = 1;
         internal bool colorEnabled, sizeEnabled, rotationEnabled, noiseEnabled;
         internal MinMaxGradient colorGradient = new MinMaxGradient(Color.white);
@@ -130,8 +127,8 @@ namespace UnityEngine
             public bool enabled { get => s.shapeEnabled; set => s.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => s.shapeSkinnedMeshRenderer; set => s.shapeSkinnedMeshRenderer = value; }
-            public MeshRenderer meshRenderer { get => s.shapeMeshRenderer; internal set => s.shapeMeshRenderer = value; }
-            public Mesh mesh { get => s.shapeMesh; internal set => s.shapeMesh = value; }
+            public MeshRenderer meshRenderer => null;
+            public Mesh mesh => null;
             public float radius { get => s.shapeRadius; set => s.shapeRadius = value; }
         }
 

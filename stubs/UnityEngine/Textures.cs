@@ -17,14 +17,12 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
-        Bilinear
+        Bilinear = 1
     }
 
     public enum SpriteMeshType
     {
-        FullRect,
-        Tight
+        FullRect
     }
 
     public class Texture : Object

@@ -24,8 +24,8 @@ namespace UnityEngine
 
         public Quaternion rotation
         {
-            get => parentTf == null ? localRot : (parentTf.rotation * localRot).Normalized();
-            set => localRot = (parentTf == null ? value : Quaternion.Inverse(parentTf.rotation) * value).Normalized();
+            get => parentTf == null ? localRot : Quaternion.Multiply(parentTf.rotation, localRot).Normalized();
+            set => localRot = (parentTf == null ? value : Quaternion.Multiply(Quaternion.Inverse(parentTf.rotation), value)).Normalized();
         }
 
         internal Vector3 lossyScale => parentTf == null ? localScl : Vector3.Scale(parentTf.lossyScale, localScl);
@@ -41,21 +41,6 @@ namespace UnityEngine
         {
             Vector3 local = (parentTf == null ? p : parentTf.InverseTransformPoint(p)) - localPos;
             return Divide(Quaternion.Inverse(localRot) * local, localScl);
-        }
-
-        internal Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 local = localRot * Vector3.Scale(localScl, v);
-            return parentTf == null ? local : parentTf.TransformVector(local);
-        }
-
-        internal Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (parentTf != null)
-            {
-                v = parentTf.InverseTransformVector(v);
-            }
-            return Divide(Quaternion.Inverse(localRot) * v, localScl);
         }
 
         private static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);

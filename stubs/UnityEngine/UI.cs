@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's UI: UnityEngine.UI Slider and Image, and a placeholder for UnityEngine.Events.
 namespace UnityEngine.Events
 {
-    public sealed class UnityEvent
+    internal sealed class UnityEvent
     {
     }
 }

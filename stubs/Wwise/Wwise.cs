@@ -21,9 +21,6 @@ public static class AkSoundEngine
         internal uint playingId, eventId;
         internal GameObject gameObject;
         internal readonly List<uint> sources = new List<uint>();
-
-        public override string ToString() =>
-            $"event {eventId} on '{(gameObject != null ? gameObject.name : "none")}' -> playing id {playingId}, media [{string.Join(", ", sources)}]";
     }
 
     internal static readonly List<Bank> banks = new List<Bank>();
@@ -57,14 +54,6 @@ public static class AkSoundEngine
     }
 
     public static void StopPlayingID(uint playingId) => playing.Remove(playingId);
-
-    internal static void Reset()
-    {
-        banks.Clear();
-        playing.Clear();
-        posted.Clear();
-        lastPlayingId = 0;
-    }
 
     // Returns the bank id, or 0 when the bank is refused (unreadable, or a bank with that id is already loaded).
     internal static uint LoadBank(byte[] data)
@@ -196,7 +185,7 @@ public class AkAmbient : AkEvent
 
 namespace AK.Wwise
 {
-    public static class WwiseTypesPlaceholder
+    internal static class WwiseTypesPlaceholder
     {
     }
 }

@@ -32,7 +32,7 @@ namespace EntityStates.Sora
         ClientAnimatorFloatContainer yVelocityContainer = null;
 
         /// <summary>
-        /// Used only to look up the matching NetworkUser that the animation requests are sent with.
+        /// Used only to look up the matching NetworkUser.
         /// </summary>
         NetworkIdentity thisInstance;
         NetworkUser thisUser;
@@ -118,8 +118,7 @@ namespace EntityStates.Sora
 
             //find your net user
             thisInstance = GetComponent<NetworkIdentity>();
-            // Can be null when no NetworkUser shares this object's netId; the requests below still
-            // receive that null.
+            // Can be null when no NetworkUser shares this object's netId.
             thisUser = NetworkUser.readOnlyInstancesList.Where(x => x.netId == thisInstance.netId).FirstOrDefault();
         }
 
