@@ -11,6 +11,7 @@ using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -89,6 +90,15 @@ namespace Example
                 Console.WriteLine($"> {step}");
                 RunStep(step);
                 PrintStatus();
+            }
+
+            // The HUD spectating a monster hides the mana bar; back on the player it shows again.
+            foreach (GameObject target in new[] { UnityEngine.Object.FindObjectsOfType<CharacterBody>().First(b => b != player).gameObject, player.gameObject })
+            {
+                GameSession.Hud.targetBodyObject = target;
+                EngineDriver.Tick();
+                Slider bar = GameSession.Hud.GetComponentsInChildren<Slider>(true).FirstOrDefault();
+                Console.WriteLine($"HUD targets {target.name}: mana bar {(bar != null && bar.gameObject.activeInHierarchy ? "shown" : "hidden")}");
             }
 
             PrintItemDisplays();
