@@ -98,7 +98,7 @@ namespace Example
                 GameSession.Hud.targetBodyObject = target;
                 EngineDriver.Tick();
                 Slider bar = GameSession.Hud.GetComponentsInChildren<Slider>(true).FirstOrDefault();
-                Console.WriteLine($"HUD targets {target.name}: mana bar {(bar != null && bar.gameObject.activeInHierarchy ? "shown" : "hidden")}");
+                Console.WriteLine($"HUD targets {target.name}: mana bar {(bar != null && bar.gameObject.activeInHierarchy ? "shown" : "hidden")} under {bar?.transform.parent?.name}");
             }
 
             PrintItemDisplays();
