@@ -25,7 +25,7 @@ namespace Example
             "  --skin N          0 Final Sora, 1 Christmas Sora, 2 Anti sora",
             "  --level N         the body's level",
             "  --client          the player joins as a remote client (peer 1), not as the host",
-            "  steps: primary|secondary|utility|special|jump[:seconds held], move:x,z, aim:x,y,z, skin:N, wait:seconds",
+            "  steps: primary|secondary|utility|special|jump[:seconds held], move:x,z, aim:x,y,z, skin:N, hit:damage, wait:seconds",
             "  default steps: " + DefaultSteps,
         };
 
@@ -187,7 +187,7 @@ namespace Example
                 }
             };
             HealthComponent.damageTaken += (victim, info, dealt) =>
-                Log($"{victim.name} took {dealt:0.#} damage from {(info.attacker != null ? info.attacker.name : "?")} ({victim.health:0}/{victim.fullHealth:0})");
+                Log($"{victim.name} took {dealt:0.#} damage from {(info.attacker != null ? info.attacker.name : "?")} ({victim.health:0}/{victim.fullHealth:0}{(victim.alive ? "" : ", dead")})");
             HealthComponent.healed += (target, amount) => Log($"{target.name} healed {amount:0.#} ({target.health:0}/{target.fullHealth:0})");
             CharacterBody.buffAdded += (body, buff, duration) => Log($"{body.name} got buff {RoR2Content.Buffs.NameOf(buff)} for {duration:0.##} s");
             ProjectileManager.projectileFired += (go, info) => Log($"projectile {info.projectilePrefab.name} fired at {Vec(info.position)}");
@@ -209,7 +209,7 @@ namespace Example
             if (button >= 0)
             {
                 input.SetButton(button, true);
-                EngineDriver.Run(values.Length > 0 ? Num(values[0]) : 0.1f);
+                Run(values.Length > 0 ? Num(values[0]) : 0.1f);
                 input.SetButton(button, false);
                 return;
             }
@@ -218,8 +218,30 @@ namespace Example
                 case "move": input.moveVector = new Vector3(Num(values[0]), 0f, Num(values[1])); break;
                 case "aim": input.aimDirection = new Vector3(Num(values[0]), Num(values[1]), Num(values[2])); break;
                 case "skin": player.skinIndex = uint.Parse(values[0]); EngineDriver.Tick(); break;
-                case "wait": EngineDriver.Run(Num(values[0])); break;
+                case "hit":
+                    // A monster's blow, so that a heal has something to restore.
+                    CharacterBody monster = UnityEngine.Object.FindObjectsOfType<CharacterBody>().First(b => b != player);
+                    player.healthComponent.TakeDamage(new DamageInfo { damage = Num(values[0]), attacker = monster.gameObject });
+                    break;
+                case "wait": Run(Num(values[0])); break;
                 default: Console.WriteLine(string.Join(Environment.NewLine, Usage)); Environment.Exit(2); break;
+            }
+        }
+
+        // Steps the game for the given time, telling when a glide starts and ends.
+        private static void Run(float seconds)
+        {
+            Animator animator = player.GetComponent<CharacterDirection>().modelAnimator;
+            float end = Time.time + seconds - 0.001f;
+            while (Time.time < end)
+            {
+                bool wasGliding = animator.GetBool("isGliding");
+                EngineDriver.Tick();
+                if (animator.GetBool("isGliding") != wasGliding)
+                {
+                    Vector3 v = player.GetComponent<CharacterMotor>().velocity;
+                    Log((wasGliding ? "glide ends" : "glide starts") + $" at height {player.transform.position.y:0.0}, speed {new Vector3(v.x, 0f, v.z).magnitude:0.0}");
+                }
             }
         }
 
@@ -232,7 +254,13 @@ namespace Example
             Console.WriteLine($"  [{Time.time:0.00}s] at {Vec(player.transform.position)} {(motor.isGrounded ? "grounded" : "airborne")}, speed {speed}, "
                 + $"mana {mana?.currentMana:0}/{mana?.maxMana:0}{(mana != null && mana.isManaRecharging ? " (recharging)" : "")}, "
                 + $"HUD \"{text?.text}\" {(text != null ? Colour(text.color) : "")}, model {Model(player.gameObject)}"
-                + (player.transform.Find("AntiSoraShadowAura") != null || player.GetComponentsInChildren<Transform>(true).Any(t => t.name == "AntiSoraShadowAura") ? " with shadow aura" : ""));
+                + (player.GetComponentsInChildren<Transform>(true).Any(t => t.name == "AntiSoraShadowAura") ? " with shadow aura" : ""));
+            foreach (GameObject orb in EngineDriver.Scene().Where(g => g.name == NorleNex.Assets.MagnetPrefabName + "(Clone)"))
+            {
+                var near = UnityEngine.Object.FindObjectsOfType<CharacterBody>().Where(b => b != player && b.healthComponent.alive)
+                    .Select(b => $"{b.name} {Vector3.Distance(b.transform.position, orb.transform.position):0.0} m");
+                Console.WriteLine($"  orb {orb.name} at {Vec(orb.transform.position)}, monsters from it: {string.Join(", ", near)}");
+            }
         }
 
         private static void PrintItemDisplays()

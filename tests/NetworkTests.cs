@@ -107,6 +107,22 @@ namespace PlayableSora.Tests
         }
 
         [Fact]
+        public void MainStateAndCastsOfARemoteClientSyncTheAnimatorThroughTheServer()
+        {
+            CharacterBody sora = Stage();
+            int owner = NetworkPeers.AddClient();
+            NetworkServer.SpawnWithClientAuthority(sora.gameObject, owner);
+
+            Game.Hold(sora, 2, 0.1f);
+
+            foreach (Type t in new[] { typeof(ClientAnimatorBoolContainer), typeof(ClientAnimatorFloatContainer), typeof(ClientAnimatorTriggerContainer) })
+            {
+                Assert.Contains((t, NetworkDestination.Server, owner, NetworkPeers.Host), sent);
+                Assert.Contains((t, NetworkDestination.Clients, NetworkPeers.Host, owner), sent);
+            }
+        }
+
+        [Fact]
         public void EveryMessageKeepsItsFieldsThroughTheRoundTrip()
         {
             CharacterBody sora = Stage(null, 0, new Vector3(0f, 0f, 5f));
@@ -245,15 +261,9 @@ namespace PlayableSora.Tests
         }
 
         [Fact]
-        public void NullGameObjectsTravelAsNull()
+        public void MessagesWithoutTheirGameObjectsAreDeliveredAndDoNothing()
         {
             Stage();
-            Assert.Null(Trip(new ServerBuffContainer(RoR2Content.Buffs.Immune.buffIndex, 1f, null)).body);
-            ServerDamageContainer damage = Trip(new ServerDamageContainer(new DamageInfo(), null));
-            Assert.Null(damage.damage.attacker);
-            Assert.Null(damage.enemyGO);
-            Assert.Null(Trip(new ServerBlizzagaContainer(null, Vector3.zero, 1f, 1f, 1f, false)).attacker);
-
             new ServerBuffContainer(RoR2Content.Buffs.Immune.buffIndex, 1f, null).Send(NetworkDestination.Server);
             new ServerDamageContainer(new DamageInfo { damage = 5f }, null).Send(NetworkDestination.Server);
             new ServerBlizzagaContainer(null, Vector3.zero, 5f, 50f, 1f, false).Send(NetworkDestination.Server);

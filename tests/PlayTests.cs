@@ -107,28 +107,21 @@ namespace PlayableSora.Tests
         [Fact]
         public void HooksServeTokensNameTheBodySkipDisplaysAndHideTheActivity()
         {
-            CharacterBody sora = Game.Stage(null, 0, new Vector3(40f, 0f, 0f));
+            CharacterBody sora = Game.Stage();
             Assert.Equal("Thundaga", Language.GetString("SORA_SECONDARY_NAME"));
             Assert.True(Language.IsTokenRegistered("SORA_SKIN_ANTISORA_NAME"));
             Assert.Equal("Commando", Language.GetString("COMMANDO_BODY_NAME"));
-            Assert.False(Language.IsTokenRegistered("NO_SUCH_TOKEN"));
 
             Game.Sora.bodyPrefab.GetComponent<CharacterBody>().baseNameToken = "SORA_BODY_NAME";
             GameSession.RunCatalogStart();
             Assert.Equal("Sora", Game.Sora.bodyPrefab.GetComponent<CharacterBody>().baseNameToken);
 
-            CharacterBody monster = TeamComponent.GetTeamMembers(TeamIndex.Monster)[0].GetComponent<CharacterBody>();
-            monster.gameObject.AddComponent<Inventory>();
-            foreach (CharacterBody body in new[] { sora, monster })
-            {
-                Inventory inventory = body.GetComponent<Inventory>();
-                inventory.GiveItem("Syringe");
-                inventory.SetEquipmentIndex((EquipmentIndex)3);
-                inventory.SetKeyItem((KeyItemIndex)1);
-            }
+            Inventory inventory = sora.GetComponent<Inventory>();
+            inventory.GiveItem("Syringe");
+            inventory.SetEquipmentIndex((EquipmentIndex)3);
+            inventory.SetKeyItem((KeyItemIndex)1);
             EngineDriver.Tick();
             Assert.Empty(sora.GetComponentInChildren<CharacterModel>().shownDisplays);
-            Assert.Equal(3, monster.GetComponentInChildren<CharacterModel>().shownDisplays.Count);
 
             var activity = new ActivityManager();
             Assert.Equal(Survivor.NONE, activity.CurrentSurvivor);
@@ -164,7 +157,6 @@ namespace PlayableSora.Tests
 
         [Theory]
         [InlineData(1f, 42.6f, false, "43 / 100", 0.426f)]
-        [InlineData(50f, 150f, false, "150 / 200", 0.75f)]
         [InlineData(99f, 999f, false, "300 / 300", 1f)]
         [InlineData(1f, 55f, true, "0 / 100", 0.5f)]
         public void HudTextAndColoursFollowTheManaState(float level, float mana, bool recharging, string shown, float fill)

@@ -19,6 +19,11 @@ namespace PlayableSora.Tests
             Assert.Equal("Sora", body.GetComponent<CharacterBody>().baseNameToken);
             Assert.Same(body, Game.Sora.bodyPrefab);
             Assert.Equal("SoraDisplay", Game.Sora.displayPrefab.name);
+            CharacterBody stats = body.GetComponent<CharacterBody>();
+            Assert.Equal((145f, 45f, 4f, 0.7f, 18f, 20f, 2), (stats.baseMaxHealth, stats.levelMaxHealth, stats.baseRegen, stats.levelRegen, stats.baseArmor, stats.baseJumpPower, stats.baseJumpCount));
+            CharacterModel[] models = body.GetComponentsInChildren<CharacterModel>(true);
+            Assert.NotEmpty(models);
+            Assert.All(models, m => Assert.Equal(("idrsSora", 0), (m.itemDisplayRuleSet.name, m.itemDisplayRuleSet.keyAssetRuleGroups.Length)));
 
             SkillLocator skills = body.GetComponent<SkillLocator>();
             var names = new[] { skills.primary, skills.secondary, skills.utility, skills.special }

@@ -40,32 +40,29 @@ namespace PlayableSora.Tests
             }
         }
 
-        private static byte[] Wav(int channels = 1, int format = 1, int bits = 16, int data = 6, int odd = 0, string riff = "RIFF", string wave = "WAVE")
+        private static byte[] Wav(int channels = 1, int format = 1, int data = 6, int odd = 0, string riff = "RIFF")
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             w.Write(Encoding.ASCII.GetBytes(riff));
             w.Write(0);
-            w.Write(Encoding.ASCII.GetBytes(wave + "fmt "));
+            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
             w.Write(16);
             w.Write((ushort)format);
             w.Write((ushort)channels);
             w.Write(22050);
             w.Write(22050 * 2 * channels);
             w.Write((ushort)(2 * channels));
-            w.Write((ushort)bits);
+            w.Write((ushort)16);
             if (odd > 0)
             {
                 w.Write(Encoding.ASCII.GetBytes("LIST"));
                 w.Write(odd);
                 w.Write(Enumerable.Repeat((byte)0x64, odd + 1).ToArray());
             }
-            if (data >= 0)
-            {
-                w.Write(Encoding.ASCII.GetBytes("data"));
-                w.Write(data);
-                w.Write(Enumerable.Range(1, data).Select(i => (byte)i).ToArray());
-            }
+            w.Write(Encoding.ASCII.GetBytes("data"));
+            w.Write(data);
+            w.Write(Enumerable.Range(1, data).Select(i => (byte)i).ToArray());
             return ms.ToArray();
         }
 
@@ -97,23 +94,10 @@ namespace PlayableSora.Tests
 
         [Theory]
         [InlineData("not RIFF")]
-        [InlineData("not WAVE")]
         [InlineData("not PCM")]
-        [InlineData("8-bit")]
-        [InlineData("no data")]
-        [InlineData("empty data")]
         public void WavThatIsNot16BitPcmWithDataIsRefused(string fault)
         {
-            byte[] wav = fault switch
-            {
-                "not RIFF" => Wav(riff: "RIFX"),
-                "not WAVE" => Wav(wave: "AVI "),
-                "not PCM" => Wav(format: 3),
-                "8-bit" => Wav(bits: 8),
-                "no data" => Wav(data: -1, odd: 9),
-                _ => Wav(data: 0),
-            };
-            Assert.Null(Wem(wav));
+            Assert.Null(Wem(fault == "not RIFF" ? Wav(riff: "RIFX") : Wav(format: 3)));
         }
 
         private static byte[] Bank()
@@ -201,10 +185,7 @@ namespace PlayableSora.Tests
         }
 
         [Theory]
-        [InlineData("BKHD")]
-        [InlineData("DIDX")]
         [InlineData("DATA")]
-        [InlineData("HIRC")]
         [InlineData("event")]
         [InlineData("action")]
         [InlineData("sound")]

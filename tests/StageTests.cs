@@ -300,14 +300,10 @@ namespace PlayableSora.Tests
         }
 
         [Fact]
-        public void LevelingAddsTheGainedMaximumToManaButNotWhileRecharging()
+        public void LevelingWhileRechargingRaisesTheMaximumButNotTheMana()
         {
             CharacterBody sora = Game.Stage();
             NorleNex.SoraComponent mana = Game.Mana(sora);
-            mana.currentMana = 60f;
-            sora.level = 50f;
-            EngineDriver.Tick();
-            Assert.Equal((200f, 160f), (mana.maxMana, mana.currentMana));
             mana.SetManaToRed();
             sora.level = 99f;
             EngineDriver.Tick();

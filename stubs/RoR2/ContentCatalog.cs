@@ -121,10 +121,7 @@ namespace RoR2
         private readonly Dictionary<string, string> tokens = new Dictionary<string, string>
         {
             { "COMMANDO_BODY_NAME", "Commando" },
-            { "COMMANDO_BODY_SUBTITLE", "The Stand-in Soldier" },
-            { "LEMURIAN_BODY_NAME", "Lemurian" },
-            { "SKILL_PASSIVE_NAME", "Passive" },
-            { "LOADOUT_SKILL_PRIMARY", "Primary" }
+            { "LEMURIAN_BODY_NAME", "Lemurian" }
         };
 
         private Language()

@@ -312,6 +312,11 @@ namespace RoR2
             damageTaken?.Invoke(this, damageInfo, amount);
             if (hp <= 0f)
             {
+                // A dead body's hurtboxes are switched off, so attacks no longer find it.
+                foreach (HurtBox hurtBox in GetComponentsInChildren<HurtBox>())
+                {
+                    hurtBox.gameObject.SetActive(false);
+                }
                 foreach (EntityStateMachine machine in gameObject.GetComponents<EntityStateMachine>())
                 {
                     machine.SetNextState(new DeathState());
