@@ -75,10 +75,12 @@ namespace Example
             int peer = client ? NetworkPeers.AddClient() : NetworkPeers.Host;
             NetworkPeers.AsClient(peer, () => player = GameSession.SpawnPlayer(survivor, variants, skin, Vector3.zero));
             player.level = level;
-            var monsters = new[] { (new Vector3(0f, 0f, 4f), false), (new Vector3(3f, 0f, 8f), false), (new Vector3(-6f, 0f, 12f), false), (new Vector3(6f, 0f, -6f), true) };
+            // Monster1 stands within the combo's reach, at a level that lets it take a whole combo.
+            var monsters = new[] { (new Vector3(0f, 0f, 3f), false, 14f), (new Vector3(3f, 0f, 8f), false, 1f), (new Vector3(-6f, 0f, 12f), false, 1f), (new Vector3(6f, 0f, -6f), true, 1f) };
             for (int i = 0; i < monsters.Length; i++)
             {
                 CharacterBody monster = GameSession.SpawnMonster(monsters[i].Item1, monsters[i].Item2);
+                monster.level = monsters[i].Item3;
                 monster.gameObject.name = monsters[i].Item2 ? "Boss" : "Monster" + (i + 1);
             }
             EngineDriver.Tick();
@@ -93,7 +95,12 @@ namespace Example
             }
 
             // The HUD spectating a monster hides the mana bar; back on the player it shows again.
-            foreach (GameObject target in new[] { UnityEngine.Object.FindObjectsOfType<CharacterBody>().First(b => b != player).gameObject, player.gameObject })
+            CharacterBody other = UnityEngine.Object.FindObjectsOfType<CharacterBody>().FirstOrDefault(b => b != player);
+            if (other == null)
+            {
+                Console.WriteLine("HUD: no monster is left to point it at, so the bar can't be shown hiding");
+            }
+            foreach (GameObject target in new[] { other?.gameObject, player.gameObject }.Where(t => t != null))
             {
                 GameSession.Hud.targetBodyObject = target;
                 EngineDriver.Tick();
@@ -220,7 +227,12 @@ namespace Example
                 case "skin": player.skinIndex = uint.Parse(values[0]); EngineDriver.Tick(); break;
                 case "hit":
                     // A monster's blow, so that a heal has something to restore.
-                    CharacterBody monster = UnityEngine.Object.FindObjectsOfType<CharacterBody>().First(b => b != player);
+                    CharacterBody monster = UnityEngine.Object.FindObjectsOfType<CharacterBody>().FirstOrDefault(b => b != player);
+                    if (monster == null)
+                    {
+                        Console.WriteLine("  no monster is left to strike the player");
+                        break;
+                    }
                     player.healthComponent.TakeDamage(new DamageInfo { damage = Num(values[0]), attacker = monster.gameObject });
                     break;
                 case "wait": Run(Num(values[0])); break;

@@ -1,4 +1,5 @@
-// Stand-in for R2API's Skins: builds a SkinDef and its SkinDefParams from SkinDefParamsInfo.
+// Stand-in for R2API's Skins: CreateNewSkinDef makes a SkinDef that keeps only the name and name token it is given,
+// with an empty SkinDefParams named after it.
 using RoR2;
 using UnityEngine;
 

@@ -1,4 +1,5 @@
-// Stand-in for the game's own flow around a plug-in (host side): catalog start, character select, stage and spawns.
+// Plumbing for the start and the tests, not a game type: runs the catalog start, character select, a stage and its spawns
+// as the game would around a plug-in.
 using System.Collections;
 using System.Collections.Generic;
 using R2API;

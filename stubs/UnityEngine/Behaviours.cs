@@ -29,7 +29,7 @@ namespace UnityEngine
         {
             if (!gameObject.IsLive || destroyed)
             {
-                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                Debug.LogError($"StartCoroutine: '{name}' is inactive, so the coroutine is not run.");
                 return null;
             }
             var co = new Coroutine { owner = this, peer = UnityEngine.Networking.NetworkPeers.current, routine = routine };

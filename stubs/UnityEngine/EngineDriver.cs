@@ -171,7 +171,7 @@ namespace UnityEngine
             }
             if (m == null)
             {
-                Debug.LogError($"Trying to Invoke method: {target.GetType().Name}.{method} couldn't be called.");
+                Debug.LogError($"Invoke: {target.GetType().Name} has no method named {method} to run.");
             }
             Invoke(target, m);
         }
@@ -268,7 +268,7 @@ namespace UnityEngine
             }
             else if (obj is Transform)
             {
-                Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+                Debug.LogError("Destroy: a Transform goes only with its GameObject; destroy that instead.");
             }
             else if (obj is Component c)
             {
@@ -303,7 +303,7 @@ namespace UnityEngine
         {
             if (Object.IsNull(original))
             {
-                throw new ArgumentException("The Object you want to instantiate is null.");
+                throw new ArgumentException("Instantiate: there is no original to clone (null).");
             }
             var src = (GameObject)original;
             var map = new Dictionary<Object, Object>();

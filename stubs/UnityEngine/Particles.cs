@@ -98,7 +98,7 @@ namespace UnityEngine
                 {
                     if (s.isPlaying)
                     {
-                        Debug.LogWarning("Setting the duration while system is still playing is not supported. Please wait until the system has stopped and all particles have expired or call Stop with ParticleSystemStopBehavior.StopEmittingAndClear to ensure that all particles have expired.");
+                        Debug.LogWarning("ParticleSystem: duration is kept while the system plays; stop and clear it first.");
                         return;
                     }
                     s.duration = value;
