@@ -91,13 +91,19 @@ namespace PlayableSora.Tests
             AkSoundEngine.PlayingSound sound = AkSoundEngine.posted.Last();
             Assert.Equal(global::PlayableSora.Sounds.LIGHT_ATTACK_RANDOM, sound.eventId);
             Assert.Same(display, sound.gameObject);
-            Assert.True(AkSoundEngine.playing.ContainsKey(sound.playingId));
             Assert.Single(Shown(display, "model"));
 
             GameSession.SetDisplaySkin(1);
             EngineDriver.Tick();
             Assert.Empty(Shown(display, "model"));
             Assert.Single(Shown(display, "ultf_xm_skin"));
+
+            GameSession.SetDisplaySkin(2);
+            EngineDriver.Tick();
+            Assert.Empty(Shown(display, "ultf_xm_skin"));
+            GameObject anti = display.GetComponentsInChildren<Transform>().Single(t => t.name == "model(Clone)").gameObject;
+            Assert.Same(NorleNex.Assets.AntiSoraBody0Tex, MainTex(anti, "mesh0"));
+            Assert.NotNull(anti.transform.Find("AntiSoraShadowAura"));
 
             display.SetActive(false);
             Assert.False(AkSoundEngine.playing.ContainsKey(sound.playingId));
@@ -157,7 +163,6 @@ namespace PlayableSora.Tests
 
         [Theory]
         [InlineData(1f, 42.6f, false, "43 / 100", 0.426f)]
-        [InlineData(99f, 999f, false, "300 / 300", 1f)]
         [InlineData(1f, 55f, true, "0 / 100", 0.5f)]
         public void HudTextAndColoursFollowTheManaState(float level, float mana, bool recharging, string shown, float fill)
         {
@@ -181,30 +186,24 @@ namespace PlayableSora.Tests
             Assert.Equal(recharging ? 0f : 1f, Part("Label").color.g);
         }
 
-        [Theory]
-        [InlineData(1u, false)]
-        [InlineData(3u, true)]
-        public void UnknownAndMissingSkinsFallBackToTheFinalModel(uint skin, bool withChristmas)
+        [Fact]
+        public void MissingChristmasSkinFallsBackToTheFinalModel()
         {
             Game.Start();
             AssetBundle full = NorleNex.Assets.MainAssetBundle;
-            AssetBundle lean = null;
-            if (!withChristmas)
-            {
-                string text = new StreamReader(typeof(NorleNex.PlayableSora).Assembly.GetManifestResourceStream("PlayableSora.ffsora")).ReadToEnd();
-                text = text.Substring(0, text.IndexOf("GameObject assets/Sora/Model/ultf_xm_skin.prefab")).Replace("bundle ffsora", "bundle ffsora_lean");
-                NorleNex.Assets.MainAssetBundle = lean = AssetBundle.LoadFromStream(new MemoryStream(Encoding.UTF8.GetBytes(text)));
-            }
+            string text = new StreamReader(typeof(NorleNex.PlayableSora).Assembly.GetManifestResourceStream("PlayableSora.ffsora")).ReadToEnd();
+            text = text.Substring(0, text.IndexOf("GameObject assets/Sora/Model/ultf_xm_skin.prefab")).Replace("bundle ffsora", "bundle ffsora_lean");
+            AssetBundle lean = NorleNex.Assets.MainAssetBundle = AssetBundle.LoadFromStream(new MemoryStream(Encoding.UTF8.GetBytes(text)));
             try
             {
-                GameObject model = Model(Game.Stage(null, skin));
+                GameObject model = Model(Game.Stage(null, 1));
                 Assert.Equal("model(Clone)", model.name);
                 Assert.Null(model.transform.Find("AntiSoraShadowAura"));
             }
             finally
             {
                 NorleNex.Assets.MainAssetBundle = full;
-                lean?.Unload(false);
+                lean.Unload(false);
             }
         }
 

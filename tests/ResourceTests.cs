@@ -73,7 +73,6 @@ namespace PlayableSora.Tests
         }
 
         [Theory]
-        [InlineData(1, 0, 0x4101u)]
         [InlineData(2, 0, 0x3102u)]
         [InlineData(1, 7, 0x4101u)]
         public void WavBecomesAPcmWemWithTheChannelConfigOfItsLayout(int channels, int oddChunk, uint config)

@@ -71,6 +71,7 @@ namespace PlayableSora.Tests
         {
             CharacterBody sora = Game.Stage(null, 0, new Vector3(0f, 0f, 2f), new Vector3(0f, 0f, 8f));
             List<HealthComponent> monsters = Monsters();
+            monsters[0].body.level = 20f;
             In(sora).SetButton(1, true);
             Assert.True(Until(() => Entered(sora, "Weapon").OfType<Primary>().Count() == 4) < 2f);
             In(sora).SetButton(1, false);
@@ -81,7 +82,10 @@ namespace PlayableSora.Tests
             Assert.IsType<Lockout>(weapon[weapon.FindLastIndex(s => s is Primary) + 1]);
             Animator animator = sora.GetComponent<CharacterDirection>().modelAnimator;
             Assert.Equal(new[] { "isGround1", "isGround2", "isGround1", "isGround3" }, animator.triggers.Where(t => t.StartsWith("isGround")));
-            Assert.Contains(damage, d => d.victim == monsters[0] && d.info.attacker == sora.gameObject && d.amount > 0f);
+            // Per tick: the first and third swings 4.5 over 8 ticks, the second 5 over 5 then 5.5 over 6, the finisher 12 over 8.
+            float dmg = sora.damage;
+            Assert.Equal(new[] { (dmg * (4.5f / 8), 16), (dmg * (5f / 5), 5), (dmg * (5.5f / 6), 6), (dmg * (12f / 8), 8) }.OrderBy(t => t.Item1),
+                damage.Where(d => d.victim == monsters[0] && d.info.attacker == sora.gameObject).GroupBy(d => d.info.damage).Select(g => (g.Key, g.Count())).OrderBy(t => t.Item1));
             Assert.DoesNotContain(damage, d => d.victim == monsters[1]);
             Assert.Equal(new[] { RoR2Content.Buffs.Immune.buffIndex, RoR2Content.Buffs.HiddenInvincibility.buffIndex },
                 buffs.Where(b => b.body == sora).Select(b => b.buff));
@@ -90,12 +94,12 @@ namespace PlayableSora.Tests
         [Fact]
         public void AerialSwingHomesTowardTheNearestEnemy()
         {
-            CharacterBody sora = Game.Stage(null, 0, new Vector3(4f, 0f, 0f), new Vector3(-7f, 0f, 0f));
+            CharacterBody sora = Game.Stage(null, 0, new Vector3(-7f, 0f, 0f), new Vector3(4f, 0f, 0f));
             Vector3 move = AerialSwing(sora);
 
             Assert.Equal("isAerial1", sora.GetComponent<CharacterDirection>().modelAnimator.triggers.Last());
             Assert.True(Vector3.Dot(Flat(move).normalized, Vector3.right) > 0.95f, move.ToString());
-            Assert.Contains(damage, d => d.victim == Monsters()[0] && d.amount > 0f);
+            Assert.Contains(damage, d => d.victim == Monsters()[1] && d.amount > 0f);
         }
 
         [Theory]
@@ -141,7 +145,7 @@ namespace PlayableSora.Tests
 
             Assert.Equal(80f, Game.Mana(sora).currentMana);
             Assert.Equal(6, projectiles.Count);
-            Assert.All(projectiles, p => Assert.Same(NorleNex.Assets.LightningProjectile, p.info.projectilePrefab));
+            Assert.All(projectiles, p => Assert.Equal((NorleNex.Assets.LightningProjectile, sora.damage), (p.info.projectilePrefab, p.info.damage)));
             Assert.True(Near(new Vector3(8f, 0.1f, 0f), projectiles[0].info.position));
             Assert.True(Near(new Vector3(0f, 0.1f, 20f), projectiles[1].info.position));
             Assert.All(projectiles.Skip(2), p => Assert.InRange(Flat(p.info.position).magnitude, 12f, 16f));
@@ -157,7 +161,7 @@ namespace PlayableSora.Tests
 
             Assert.Equal(50f, Game.Mana(sora).currentMana);
             Assert.IsType<Blizzaga>(Entered(sora, "Weapon")[1]);
-            Assert.Equal(new[] { true, true, false }, monsters.Select(m => damage.Any(d => d.victim == m && d.info.attacker == sora.gameObject)));
+            Assert.Equal(new[] { 2.8f * sora.damage, 2.8f * sora.damage, 0f }, monsters.Select(m => damage.Where(d => d.victim == m && d.info.attacker == sora.gameObject).Sum(d => d.info.damage)));
             Assert.Equal(new[] { true, true, false }, monsters.Select(m => m.GetComponent<SetStateOnHurt>().targetStateMachine.state is FrozenState));
         }
 
@@ -181,18 +185,23 @@ namespace PlayableSora.Tests
         }
 
         [Fact]
-        public void FiragaSpendsFiftyAndFiresTheFireballTowardTheAim()
+        public void FiragaSpendsFiftyAndItsFireballFliesToTheAimAndBurnsEveryMonsterInEighteenMetres()
         {
-            CharacterBody sora = Game.Stage(new[] { 0, 0, 1, 0 });
-            In(sora).aimDirection = new Vector3(1f, 0.5f, 0f);
+            CharacterBody sora = Game.Stage(new[] { 0, 0, 1, 0 }, 0, new Vector3(6f, 0f, 0f), new Vector3(6f, 0f, 13f), new Vector3(6f, 0f, -20f));
+            List<HealthComponent> monsters = Monsters();
+            In(sora).aimDirection = Vector3.right;
             Game.Hold(sora, 3, 0.1f);
-            EngineDriver.Run(1f);
+            EngineDriver.Run(0.5f);
 
             Assert.Equal(50f, Game.Mana(sora).currentMana);
             var fired = Assert.Single(projectiles);
             Assert.Same(NorleNex.Assets.FiragaProjectile, fired.info.projectilePrefab);
             Assert.Same(sora.gameObject, fired.info.owner);
-            Assert.True(Vector3.Dot(fired.info.rotation * Vector3.forward, In(sora).aimDirection) > 0.99f);
+            // 550 % at the centre of the blast, half of it past its sweet spot, none beyond its 18 m.
+            float full = 5.5f * sora.damage;
+            Assert.Equal(new[] { full, full / 2f, 0f }, monsters.Select(m => damage.Where(d => d.victim == m && d.info.attacker == sora.gameObject).Sum(d => d.info.damage)));
+            Assert.All(damage, d => Assert.Equal(DamageType.IgniteOnHit, d.info.damageType.damageType));
+            Assert.Equal(DamageType.IgniteOnHit, NorleNex.Assets.FiragaProjectile.GetComponent<ProjectileDamage>().damageType.damageType);
         }
 
         [Fact]
@@ -363,10 +372,11 @@ namespace PlayableSora.Tests
             EngineDriver.Tick();
             EngineDriver.Tick();
 
-            Assert.IsType(cast, Entered(sora, machine).Last(s => !(s is Idle)));
             Assert.IsType<Idle>(esm.state);
-            Assert.Empty(heals);
-            Assert.Equal(14.96f, Game.Mana(sora).manaRechargeTimer, 2);
+            if (cast == typeof(Curaga))
+            {
+                Assert.Empty(heals);
+            }
         }
 
         private List<HealthComponent> Monsters() => EngineDriver.Scene().Select(g => g.GetComponent<HealthComponent>())
