@@ -102,6 +102,18 @@ namespace PlayableSora.Tests
             Assert.Contains(damage, d => d.victim == Monsters()[1] && d.amount > 0f);
         }
 
+        [Fact]
+        public void ThirdAerialSwingOpensWithFourTicks()
+        {
+            CharacterBody sora = Game.Stage(null, 0, new Vector3(0f, 0f, 3f));
+            Monsters()[0].body.level = 20f;
+            Game.Hold(sora, 0, 0.1f);
+            Game.Hold(sora, 1, 1.6f);
+
+            Assert.Contains("isAerial3", sora.GetComponent<CharacterDirection>().modelAnimator.triggers);
+            Assert.Equal(4, damage.Count(d => d.info.damage == sora.damage * (4.2f / 4)));
+        }
+
         [Theory]
         [InlineData(0, 0f, 1f)]
         [InlineData(1, 0f, -1f)]

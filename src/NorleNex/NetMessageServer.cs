@@ -47,8 +47,9 @@ namespace NorleNex
             {
                 Execute();
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                Debug.LogError("[PlayableSora] The server could not apply a buff: " + e);
             }
         }
 
@@ -115,8 +116,9 @@ namespace NorleNex
             {
                 DealDamage();
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                Debug.LogError("[PlayableSora] The server could not apply damage: " + e);
             }
         }
 

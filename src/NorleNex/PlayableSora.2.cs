@@ -408,8 +408,9 @@ namespace NorleNex
             {
                 arg2.DealDamage();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Debug.LogError("[PlayableSora] The server could not apply damage: " + e);
             }
         }
         
@@ -541,8 +542,9 @@ namespace NorleNex
             {
                 arg2.Execute();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Debug.LogError("[PlayableSora] The server could not apply a buff: " + e);
             }
         }
         #endregion

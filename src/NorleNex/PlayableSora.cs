@@ -51,7 +51,7 @@ namespace NorleNex
 			{ PrimaryNameToken,
 				"Final Arts" },
 			{ PrimaryDescToken,
-				"<style=cIsUtility>Agile.</style> Hold to continuously unleash a 4-hit Keyblade combo that seamlessly adapts between grounded and aerial attacks. Deals <style=cIsDamage>450%</style>, <style=cIsDamage>1050%</style>, and <style=cIsDamage>450%</style> (ground) / <style=cIsDamage>1125%</style> (air) damage, finishing with a <style=cIsDamage>1200% damage</style> AoE burst that grants <style=cIsUtility>invincibility frames</style>. Aerial attacks home toward enemies within <style=cIsUtility>10m</style>." },
+				"<style=cIsUtility>Agile.</style> Hold to continuously unleash a 4-hit Keyblade combo that seamlessly adapts between grounded and aerial attacks. Deals <style=cIsDamage>450%</style>, <style=cIsDamage>1050%</style>, and <style=cIsDamage>450%</style> (ground) / <style=cIsDamage>1020%</style> (air) damage, finishing with a <style=cIsDamage>1200% damage</style> AoE burst that grants <style=cIsUtility>invincibility frames</style>. Aerial attacks home toward enemies within <style=cIsUtility>10m</style>." },
 			{ SecondaryNameToken,
 				"Thundaga" },
 			{ SecondaryDescToken,

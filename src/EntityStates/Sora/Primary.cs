@@ -751,7 +751,7 @@ namespace EntityStates.Sora
         IEnumerator HandleThirdAerialAttackDamage()
         {
 
-            for (int i = 0; i < secondAerialHitNumHits; i++)
+            for (int i = 0; i < thirdAerialHitFirstNumHits; i++)
             {
                 if (!IsSoraAliveAndValid() || characterDirection == null) { yield break; }
                 // The sphere is pushed 1 unit forward, but the height limit is still measured from
