@@ -64,8 +64,8 @@ namespace EntityStates.Sora
         //--Second Hit--//
         private float secondHitFirstDamage = 5f;
         private float secondHitSecondDamage = 5.5f;
-        private int numSecondHitFirstNumHits = 5;
-        private int numSecondHitSecondNumHits = 6;
+        private int secondHitFirstNumHits = 5;
+        private int secondHitSecondNumHits = 6;
 
         //--Second Aerial Hit--//
         private float secondAerialHitFirstDamage = 5f;
@@ -440,7 +440,7 @@ namespace EntityStates.Sora
         /// </summary>
         IEnumerator HandleSecondAttackDamage()
         {
-            for (var i = 0; i < numSecondHitFirstNumHits; i++)
+            for (var i = 0; i < secondHitFirstNumHits; i++)
             {
                 Collider[] array = Physics.OverlapSphere(base.transform.position, firstHitRadius, LayerIndex.entityPrecise.mask);
                 array = array.Where(x => Mathf.Abs(x.ClosestPoint(base.transform.position).y - base.transform.position.y) <= firstHitMaxYDifference).ToArray();
@@ -460,9 +460,9 @@ namespace EntityStates.Sora
                     hitSoundObj = hurtBox;
 
                     DamageInfo damageInfo = new DamageInfo();
-                    damageInfo.damage = damageStat * secondHitFirstDamage / numSecondHitFirstNumHits;
+                    damageInfo.damage = damageStat * secondHitFirstDamage / secondHitFirstNumHits;
                     damageInfo.attacker = base.gameObject;
-                    damageInfo.procCoefficient = 1f / numSecondHitFirstNumHits;
+                    damageInfo.procCoefficient = 1f / secondHitFirstNumHits;
                     damageInfo.position = hurtBox.transform.position;
                     damageInfo.crit = base.RollCrit();
 
@@ -474,7 +474,7 @@ namespace EntityStates.Sora
                     PlayableSora.PlayFx(Assets.UltimaHitFx, hitPos, Quaternion.identity, 1f);
                 }
                 if (hitSoundObj) AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, hitSoundObj.gameObject);
-                yield return new WaitForSeconds(hitDuration * 0.5f / numSecondHitFirstNumHits);
+                yield return new WaitForSeconds(hitDuration * 0.5f / secondHitFirstNumHits);
                 hitSoundObj = null;
             }
 
@@ -482,7 +482,7 @@ namespace EntityStates.Sora
             // pause is 0.06 s.
             yield return new WaitForSeconds(hitDuration * 0.1f);
 
-            for (var i = 0; i < numSecondHitSecondNumHits; i++)
+            for (var i = 0; i < secondHitSecondNumHits; i++)
             {
                 // The box centre sits 1 unit up and 1 unit forward, and it is rotated with the
                 // facing so it covers ground in front of the character.
@@ -504,10 +504,10 @@ namespace EntityStates.Sora
                     hitSoundObj = hurtBox;
                     allReadyDamaged.Add(hurtBox.hurtBoxGroup);
                     DamageInfo damageInfo = new DamageInfo();
-                    damageInfo.damage = damageStat * secondHitSecondDamage / numSecondHitSecondNumHits;
+                    damageInfo.damage = damageStat * secondHitSecondDamage / secondHitSecondNumHits;
                     damageInfo.attacker = base.gameObject;
                     damageInfo.inflictor = base.gameObject;
-                    damageInfo.procCoefficient = 1f / numSecondHitSecondNumHits;
+                    damageInfo.procCoefficient = 1f / secondHitSecondNumHits;
                     damageInfo.position = hurtBox.transform.position;
                     damageInfo.crit = base.RollCrit();
 
@@ -518,7 +518,7 @@ namespace EntityStates.Sora
                     PlayableSora.PlayFx(Assets.UltimaHitFx, hitPos, Quaternion.identity, 1f);
                 }
                 if (hitSoundObj) AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, hitSoundObj.gameObject);
-                yield return new WaitForSeconds(hitDuration * 0.3f / numSecondHitSecondNumHits);
+                yield return new WaitForSeconds(hitDuration * 0.3f / secondHitSecondNumHits);
                 hitSoundObj = null;
             }
         }

@@ -62,8 +62,8 @@ namespace EntityStates.Sora
         //hit data stuff
         float secondHitFirstDamage = 5f;
         float secondHitSecondDamage = 5.5f;
-        int numSecondHitFirstNumHits = 5;
-        int numSecondHitSecondNumHits = 6;
+        int secondHitFirstNumHits = 5;
+        int secondHitSecondNumHits = 6;
 
         //hit data stuff
         float secondAerialHitFirstDamage = 5f;
@@ -266,10 +266,10 @@ namespace EntityStates.Sora
             Vector3 origin = transform.position;
             Vector3 direction = inputBank.aimDirection;
 
-            LayerIndex ray = LayerIndex.entityPrecise;
+            LayerIndex layer = LayerIndex.entityPrecise;
             RaycastHit hitInfo = new RaycastHit();
 
-            if (Physics.Raycast(origin, direction, out hitInfo, searchDistance, ray.mask))
+            if (Physics.Raycast(origin, direction, out hitInfo, searchDistance, layer.mask))
             {
                 //if find something, set that as the aerial aim vector
                 Vector3 point = hitInfo.point + (Vector3.up * 1);
@@ -344,16 +344,16 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position;
                 float sphereRadius = firstHitRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
                 // The vertical limit is measured from the collider's closest point, so a tall body
                 // still counts when any part of it is within 1.5 units of Sora's height.
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= firstHitMaxYDifference)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -371,7 +371,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
 
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
@@ -398,9 +398,9 @@ namespace EntityStates.Sora
                 }
 
                 // At most one hit sound plays per tick, on the last target hit.
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 // Eight waits of hitDuration / 8 spread the ticks over the whole swing.
@@ -418,14 +418,14 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position;
                 float sphereRadius = firstAerialHitRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= firstAerialHitMaxYDifference)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -438,7 +438,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
 
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
@@ -458,9 +458,9 @@ namespace EntityStates.Sora
 
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 yield return new WaitForSeconds(hitDuration / firstAerialHitNumHits);
@@ -470,21 +470,21 @@ namespace EntityStates.Sora
         IEnumerator HandleSecondAttackDamage()
         {
             //two parts - front hit then back hit
-            for (int i = 0; i < numSecondHitFirstNumHits; i++)
+            for (int i = 0; i < secondHitFirstNumHits; i++)
             {
                 if (!IsSoraAliveAndValid()) { yield break; }
                 Vector3 origin = transform.position;
                 // The first part reuses the first swing's radius and height limit.
                 float sphereRadius = firstHitRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= firstHitMaxYDifference)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -498,14 +498,14 @@ namespace EntityStates.Sora
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
                         hitGroups.Add(hurtBox.hurtBoxGroup);
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
 
                         new ServerDamageContainer(new DamageInfo
                         {
-                            damage = damageStat * (secondHitFirstDamage / numSecondHitFirstNumHits),
+                            damage = damageStat * (secondHitFirstDamage / secondHitFirstNumHits),
                             attacker = gameObject,
                             // spread the proc coefficient evenly across the whole swing (but should keep double striking working)
-                            procCoefficient = 1f / numSecondHitFirstNumHits,
+                            procCoefficient = 1f / secondHitFirstNumHits,
                             position = hurtBox.transform.position,
                             crit = RollCrit()
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
@@ -515,36 +515,36 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
-                yield return new WaitForSeconds((hitDuration * .5f) / numSecondHitFirstNumHits);
+                yield return new WaitForSeconds((hitDuration * .5f) / secondHitFirstNumHits);
             }
 
             // A pause of 10% of hitDuration separates the front part from the back part. The first
             // part takes 50% and the second 30%, 90% in all.
             yield return new WaitForSeconds(hitDuration * .1f);
 
-            for (int i = 0; i < numSecondHitSecondNumHits; i++)
+            for (int i = 0; i < secondHitSecondNumHits; i++)
             {
                 // The second part needs characterDirection for its facing.
                 if (!IsSoraAliveAndValid() || characterDirection == null) { yield break; }
                 // The box is centred 1 unit up and 1 unit forward, facing where Sora faces.
                 Vector3 origin = transform.position + Vector3.up + characterDirection.forward;
                 Quaternion rotation = Util.QuaternionSafeLookRotation(characterDirection.forward);
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
                 // OverlapBox takes half-extents, so the box is 6 × 5 × 9 units.
                 Vector3 bounds = new Vector3(3, 2.5f, 4.5f);
 
 
 
-                hitColliders = Physics.OverlapBox(origin, bounds, rotation, ray.mask)
+                hitColliders = Physics.OverlapBox(origin, bounds, rotation, layer.mask)
                         .Where(x => x.GetComponent<HurtBox>() != null);
                 hitGroups = new List<HurtBoxGroup>();
                 foreach (Collider col in hitColliders)
@@ -555,16 +555,16 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
                         {
-                            damage = damageStat * (secondHitSecondDamage / numSecondHitSecondNumHits),
+                            damage = damageStat * (secondHitSecondDamage / secondHitSecondNumHits),
                             attacker = gameObject,
                             inflictor = gameObject,
                             // spread the proc coefficient evenly across the whole swing (but should keep double striking working)
-                            procCoefficient = 1f / numSecondHitSecondNumHits,
+                            procCoefficient = 1f / secondHitSecondNumHits,
                             position = hurtBox.transform.position,
                             crit = RollCrit()
                         }, hurtBox.healthComponent.gameObject).Send(R2API.Networking.NetworkDestination.Server);
@@ -574,12 +574,12 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
-                yield return new WaitForSeconds((hitDuration * .3f) / numSecondHitSecondNumHits);
+                yield return new WaitForSeconds((hitDuration * .3f) / secondHitSecondNumHits);
             }
         }
 
@@ -592,14 +592,14 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position;
                 float sphereRadius = secondAerialHitRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= secondAerialHitYDifference)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -612,7 +612,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
@@ -630,9 +630,9 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 yield return new WaitForSeconds((hitDuration / secondAerialHitNumHits) * secondAerialHitFirstPartTimePercent);
@@ -643,14 +643,14 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position;
                 float sphereRadius = secondAerialHitSecondRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= secondAerialHitSecondYDiff)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -663,7 +663,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
@@ -681,9 +681,9 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 yield return new WaitForSeconds((hitDuration / secondAerialHitSecondNumHits) * secondAerialHitSecondPartTimePercent);
@@ -701,14 +701,14 @@ namespace EntityStates.Sora
                 // Radius 6 with no height limit, so the finisher reaches foes above and below.
                 float sphereRadius = 6;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => x.GetComponent<HurtBox>() != null);
                 hitGroups = new List<HurtBoxGroup>();
                 foreach (Collider col in hitColliders)
@@ -719,7 +719,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
@@ -737,9 +737,9 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 // Eight waits of 0.4875 × hitDuration / 8 each, so the last tick falls at about
@@ -759,14 +759,14 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position + characterDirection.forward;
                 float sphereRadius = thirdAerialHitFirstRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= thirdAerialHitFirstYDiff)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -779,7 +779,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
@@ -798,9 +798,9 @@ namespace EntityStates.Sora
 
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 yield return new WaitForSeconds((hitDuration / thirdAerialHitFirstNumHits) * thirdAerialHitFirstTimePercent);
@@ -816,14 +816,14 @@ namespace EntityStates.Sora
                 Vector3 origin = transform.position;
                 float sphereRadius = thirdAerialHitSecondRadius;
 
-                LayerIndex ray = LayerIndex.entityPrecise;
+                LayerIndex layer = LayerIndex.entityPrecise;
                 List<HurtBoxGroup> hitGroups;
                 IEnumerable<Collider> hitColliders;
-                HurtBox tempHitHurtBox = null;
+                HurtBox lastHitHurtBox = null;
 
 
 
-                hitColliders = Physics.OverlapSphere(origin, sphereRadius, ray.mask)
+                hitColliders = Physics.OverlapSphere(origin, sphereRadius, layer.mask)
                         .Where(x => Mathf.Abs(SafeClosestPoint(x, transform.position).y - transform.position.y) <= thirdAerialHitSecondYDiff)
                         .ToArray()
                         .Where(x => x.GetComponent<HurtBox>() != null);
@@ -836,7 +836,7 @@ namespace EntityStates.Sora
                     if (hitGroups.Where(x => x == hurtBox.hurtBoxGroup).Count() > 0) { continue; }
                     if (hurtBox.teamIndex != teamComponent.teamIndex) //honestly this should be unnecessary but might as well do a double check
                     {
-                        tempHitHurtBox = hurtBox;
+                        lastHitHurtBox = hurtBox;
                         hitGroups.Add(hurtBox.hurtBoxGroup);
 
                         new ServerDamageContainer(new DamageInfo
@@ -854,9 +854,9 @@ namespace EntityStates.Sora
                     }
                 }
 
-                if (tempHitHurtBox)
+                if (lastHitHurtBox)
                 {
-                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, tempHitHurtBox.gameObject);
+                    AkSoundEngine.PostEvent(PlayableSora.Sounds.RANDOM_HIT_SOUND, lastHitHurtBox.gameObject);
                 }
 
                 // Six waits of hitDuration / 6 × 0.48 each, so the second part takes 48% of the
@@ -898,9 +898,9 @@ namespace EntityStates.Sora
             netFloatContainer.animName = "speedScale";
             netFloatContainer.SendToOtherClients();
 
-            RuntimeAnimatorController RAC = this.characterDirection.modelAnimator.runtimeAnimatorController;
+            RuntimeAnimatorController animatorController = this.characterDirection.modelAnimator.runtimeAnimatorController;
 
-            AnimationClip clip = RAC != null ? RAC.animationClips.FirstOrDefault(x => x != null && x.name.ToLower().Equals(clipName.ToLower())) : null;
+            AnimationClip clip = animatorController != null ? animatorController.animationClips.FirstOrDefault(x => x != null && x.name.ToLower().Equals(clipName.ToLower())) : null;
 
             // The clip name is matched case-insensitively, and a missing clip counts as 1 s. For
             // example, a 1.2 s clip with animatorSpeedScale 2 and speed 1.5 lasts 1.2 / 2 / 1.5 =
@@ -1041,18 +1041,18 @@ namespace EntityStates.Sora
             //to do stuff (this allows jump cancels, unlike waiting for the animation to end)
             if (base.isAuthority)
             {
-                float fixedAge;
+                float chainTime;
                 if (comboState == ComboState.fourth)
                 {
-                    fixedAge = hitDuration * .92f;
+                    chainTime = hitDuration * .92f;
                 }
                 else
                 {
-                    fixedAge = hitDuration * .85f;
+                    chainTime = hitDuration * .85f;
                 }
                 // Chaining happens at 85% of hitDuration (92% for the finisher) instead of at the
                 // end of the animation. That leaves room for jump cancels.
-                if (base.fixedAge >= fixedAge)
+                if (base.fixedAge >= chainTime)
                 {
                     bool skillsValid = soraComponent == null || !soraComponent.isManaRecharging;
 
@@ -1070,14 +1070,12 @@ namespace EntityStates.Sora
                     }
                     else if (nextState == BufferState.utility && skillsValid && skillLocator.utility != null && skillLocator.utility.stock > 0 && skillLocator.utility.skillDef != null && skillLocator.utility.skillDef.skillName == "Firaga")
                     {
-                        Firaga na = new Firaga();
-                        outer.SetNextState(na);
+                        outer.SetNextState(new Firaga());
                         return;
                     }
                     else if (nextState == BufferState.ultimate && skillsValid && skillLocator.special.stock > 0 && skillLocator.special.skillDef?.skillName != "Curaga")
                     {
-                        Special na = new Special();
-                        outer.SetNextState(na);
+                        outer.SetNextState(new Special());
                         return;
                     }
                     else if (nextState == BufferState.primary || inputBank.skill1.down)
@@ -1099,13 +1097,11 @@ namespace EntityStates.Sora
                 {
                     if (comboState == ComboState.fourth)
                     {
-                        Lockout na = new Lockout(.25f);
-                        outer.SetNextState(na);
+                        outer.SetNextState(new Lockout(.25f));
                     }
                     else
                     {
-                        Lockout na = new Lockout(.3f);
-                        outer.SetNextState(na);
+                        outer.SetNextState(new Lockout(.3f));
                     }
                 }
             }
