@@ -299,18 +299,18 @@ namespace NorleNex
         #region Animations
         //Bool Anim
         [Server]
-        private void RPCHandleServerAnimBool(RoR2.NetworkUser arg1, ClientAnimatorBoolContainer arg2)
+        private void RPCHandleServerAnimBool(RoR2.NetworkUser sender, ClientAnimatorBoolContainer container)
         {
             try
             {
                 foreach (var user in NetworkUser.readOnlyInstancesList)
                 {
-                    if (arg1 != null)
-                        if (arg1.netId == user.netId)
+                    if (sender != null)
+                        if (sender.netId == user.netId)
                         {
                             continue;
                         }
-                    NetClientRequestAnimBool.Invoke(arg2, user);
+                    NetClientRequestAnimBool.Invoke(container, user);
                 }
                 
             }
@@ -319,11 +319,11 @@ namespace NorleNex
             }
         }
         [Client]
-        private void RPCHandleClientAnimBool(RoR2.NetworkUser arg1, ClientAnimatorBoolContainer arg2)
+        private void RPCHandleClientAnimBool(RoR2.NetworkUser sender, ClientAnimatorBoolContainer container)
         {
             try
             {
-                arg2.Execute();
+                container.Execute();
             }
             catch (Exception)
             {
@@ -333,18 +333,18 @@ namespace NorleNex
         //Float Anim
         
         [Server]
-        private void RPCHandleServerAnimFloat(RoR2.NetworkUser arg1, ClientAnimatorFloatContainer arg2)
+        private void RPCHandleServerAnimFloat(RoR2.NetworkUser sender, ClientAnimatorFloatContainer container)
         {
             try
             {
                 foreach (var user in NetworkUser.readOnlyInstancesList)
                 {
-                    if (arg1 != null)
-                        if (arg1.netId == user.netId)
+                    if (sender != null)
+                        if (sender.netId == user.netId)
                         {
                             continue;
                         }
-                    NetClientRequestAnimFloat.Invoke(arg2, user);
+                    NetClientRequestAnimFloat.Invoke(container, user);
                 }
                 
             }
@@ -353,11 +353,11 @@ namespace NorleNex
             }
         }
         [Client]
-        private void RPCHandleClientAnimFloat(RoR2.NetworkUser arg1, ClientAnimatorFloatContainer arg2)
+        private void RPCHandleClientAnimFloat(RoR2.NetworkUser sender, ClientAnimatorFloatContainer container)
         {
             try
             {
-                arg2.Execute();
+                container.Execute();
             }
             catch (Exception)
             {
@@ -366,21 +366,21 @@ namespace NorleNex
         //Triggers
         
         [Server]
-        private void RPCHandleServerAnimTrigger(RoR2.NetworkUser arg1, ClientAnimatorTriggerContainer arg2)
+        private void RPCHandleServerAnimTrigger(RoR2.NetworkUser sender, ClientAnimatorTriggerContainer container)
         {
             try
             {
                 foreach (var user in NetworkUser.readOnlyInstancesList)
                 {
-                    if (arg1 != null)
+                    if (sender != null)
                     {
-                        if(arg1.netId == user.netId)
+                        if(sender.netId == user.netId)
                         {
                             continue;
                         }
                     }
                     
-                    NetClientRequestAnimTrigger.Invoke(arg2, user);
+                    NetClientRequestAnimTrigger.Invoke(container, user);
                 }
                 
             }
@@ -389,11 +389,11 @@ namespace NorleNex
             }
         }
         [Client]
-        private void RPCHandleClientAnimTrigger(RoR2.NetworkUser arg1, ClientAnimatorTriggerContainer arg2)
+        private void RPCHandleClientAnimTrigger(RoR2.NetworkUser sender, ClientAnimatorTriggerContainer container)
         {
             try
             {
-                arg2.Execute();
+                container.Execute();
             }
             catch (Exception)
             {
@@ -402,11 +402,11 @@ namespace NorleNex
         #endregion
         #region RPCS
         [Server]
-        private void RPCHandleServerDamage(NetworkUser arg1, ServerDamageContainer arg2)
+        private void RPCHandleServerDamage(NetworkUser sender, ServerDamageContainer container)
         {
             try
             {
-                arg2.DealDamage();
+                container.DealDamage();
             }
             catch (Exception e)
             {
@@ -415,12 +415,12 @@ namespace NorleNex
         }
         
         [Server]
-        private void RPCHandleMagnetVelocity(NetworkUser arg1, ServerMagnetContainer arg2)
+        private void RPCHandleMagnetVelocity(NetworkUser sender, ServerMagnetContainer container)
         {
-            StartCoroutine(RPCMagnetSpin(arg2));
+            StartCoroutine(RPCMagnetSpin(container));
         }
 
-        private IEnumerator RPCMagnetSpin(ServerMagnetContainer arg2)
+        private IEnumerator RPCMagnetSpin(ServerMagnetContainer magnet)
         {
             List<TeamComponent> closeList = new List<TeamComponent>();
             List<KinematicCharacterMotor> kineList = new List<KinematicCharacterMotor>();
@@ -428,11 +428,11 @@ namespace NorleNex
             List<Rigidbody> rbList = new List<Rigidbody>();
             var teamMembers = TeamComponent.GetTeamMembers(TeamIndex.Monster);
             float stopWatch = 0f;
-            while (stopWatch < arg2.killTime*0.95f)
+            while (stopWatch < magnet.killTime*0.95f)
             {
-                if(stopWatch <= arg2.orbDuration)
+                if(stopWatch <= magnet.orbDuration)
                 {
-                    closeList = teamMembers.Where(x => Vector3.Distance(arg2.spawnPoint,x.transform.position) < arg2.maxDistanceFromOrb).ToList();
+                    closeList = teamMembers.Where(x => Vector3.Distance(magnet.spawnPoint,x.transform.position) < magnet.maxDistanceFromOrb).ToList();
                     foreach (var enemy in closeList)
                     {
                         if (enemy == null)
@@ -467,9 +467,9 @@ namespace NorleNex
                         {
                             continue;
                         }
-                        Vector3 directionVec = (arg2.spawnPoint - enemy.transform.position).normalized;
+                        Vector3 directionVec = (magnet.spawnPoint - enemy.transform.position).normalized;
                         Vector3 tangentVec = Vector3.Cross(directionVec, Vector3.up);
-                        float dist = Vector3.Distance(arg2.spawnPoint, enemy.transform.position);
+                        float dist = Vector3.Distance(magnet.spawnPoint, enemy.transform.position);
                         if(!rbList.Contains(rb)) rbList.Add(rb);
                         rb.velocity = directionVec.normalized * Mathf.Min(dist*2,16) + tangentVec*(-10);
                         if(kinematic != null)
@@ -494,10 +494,10 @@ namespace NorleNex
                         {
                             if ((stateMachine.state.GetType() != typeof(EntityStates.StunState)))
                             {
-                                float remainingTime = arg2.orbDuration-stopWatch;
-                                EntityStates.StunState frostState = new StunState();
-                                Reflection.SetFieldValue(frostState, "stunDuration", remainingTime*0.95f);
-                                stateMachine.SetNextState(frostState);
+                                float remainingTime = magnet.orbDuration-stopWatch;
+                                EntityStates.StunState stunState = new StunState();
+                                Reflection.SetFieldValue(stunState, "stunDuration", remainingTime*0.95f);
+                                stateMachine.SetNextState(stunState);
                             }
                         }
                     }
@@ -536,11 +536,11 @@ namespace NorleNex
         }
         
         [Server]
-        private void RPCHandleServerBuff(NetworkUser arg1, ServerBuffContainer arg2)
+        private void RPCHandleServerBuff(NetworkUser sender, ServerBuffContainer container)
         {
             try
             {
-                arg2.Execute();
+                container.Execute();
             }
             catch (Exception e)
             {
@@ -552,13 +552,13 @@ namespace NorleNex
         #region ParticleEffects
 
         [Server]
-        private void RPCHandleServerToClientFx(NetworkUser arg1, ClientFxContainer arg2)
+        private void RPCHandleServerToClientFx(NetworkUser sender, ClientFxContainer container)
         {
             foreach (var user in NetworkUser.readOnlyInstancesList)
             {
                 try
                 {
-                    NetRequestSpawnFx.Invoke(arg2, user);
+                    NetRequestSpawnFx.Invoke(container, user);
                 }
                 catch (Exception)
                 {
@@ -566,11 +566,11 @@ namespace NorleNex
             }
         }
         [Client]
-        private void RPCHandleClientFx(NetworkUser arg1, ClientFxContainer arg2)
+        private void RPCHandleClientFx(NetworkUser sender, ClientFxContainer container)
         {
             try
             {
-                StartCoroutine(RPCPlayFx(Assets.MainAssetBundle.LoadAsset<GameObject>(arg2.prefabName), arg2.position, arg2.rotation, arg2.emissionLife, arg2.destroyLife));
+                StartCoroutine(RPCPlayFx(Assets.MainAssetBundle.LoadAsset<GameObject>(container.prefabName), container.position, container.rotation, container.emissionLife, container.destroyLife));
             }
             catch (Exception)
             {
@@ -580,12 +580,12 @@ namespace NorleNex
         private IEnumerator RPCPlayFx(GameObject particle, Vector3 pos, Quaternion rot, float emissionLife, float destroyLife)
         {
             var obj = UnityEngine.Object.Instantiate(particle, pos, rot);
-            var list = obj.GetComponentsInChildren<ParticleSystem>();
+            var particles = obj.GetComponentsInChildren<ParticleSystem>();
             UnityEngine.Object.Destroy(obj, destroyLife);
             yield return new WaitForSeconds(emissionLife);
-            foreach (var obj2 in list)
+            foreach (var ps in particles)
             {
-                if(obj2 != null) obj2.Stop();
+                if(ps != null) ps.Stop();
             }
         }
         

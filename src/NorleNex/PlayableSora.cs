@@ -675,7 +675,7 @@ namespace NorleNex
 			blizzagaSkillDef.stockToConsume = 0;
 			blizzagaSkillDef.icon = Assets.BlizzagaIcon ?? Assets.ThundagaIcon;
 			Debug.Log("[PlayableSora] Assigned Blizzaga SkillDef icon: " + (blizzagaSkillDef.icon != null ? blizzagaSkillDef.icon.name : "null"));
-			RoR2.Skills.SkillFamily soraSecondarySkillFamilyFamily = CreateSkillFamily(new[] { thundagaSkillDef, blizzagaSkillDef }, "thundaga");
+			RoR2.Skills.SkillFamily soraSecondarySkillFamily = CreateSkillFamily(new[] { thundagaSkillDef, blizzagaSkillDef }, "thundaga");
 
 			// --- Utility: Quick Run + Firaga ---
 			RoR2.Skills.SkillDef quickRunSkillDef = ScriptableObject.CreateInstance<RoR2.Skills.SkillDef>();
@@ -783,7 +783,7 @@ namespace NorleNex
 			ContentAddition.AddEntityState<EntityStates.Sora.Blizzaga>(out _);
 			ContentAddition.AddSkillDef(thundagaSkillDef);
 			ContentAddition.AddSkillDef(blizzagaSkillDef);
-			ContentAddition.AddSkillFamily(soraSecondarySkillFamilyFamily);
+			ContentAddition.AddSkillFamily(soraSecondarySkillFamily);
 
 			ContentAddition.AddEntityState<EntityStates.Sora.Dash>(out _);
 			ContentAddition.AddEntityState<EntityStates.Sora.Firaga>(out _);
@@ -799,7 +799,7 @@ namespace NorleNex
 
 			// Now we need to assign the families to the slots
 			Reflection.SetFieldValue(soraSkillLocator.primary, "_skillFamily", soraPrimarySkillFamily);
-			Reflection.SetFieldValue(soraSkillLocator.secondary, "_skillFamily", soraSecondarySkillFamilyFamily);
+			Reflection.SetFieldValue(soraSkillLocator.secondary, "_skillFamily", soraSecondarySkillFamily);
 			Reflection.SetFieldValue(soraSkillLocator.utility, "_skillFamily", soraUtilitySkillFamily);
 			Reflection.SetFieldValue(soraSkillLocator.special, "_skillFamily", soraSpecialSkillFamily);
 		}
@@ -850,7 +850,7 @@ namespace NorleNex
 		/// into a swirl around the spawn point and stunned for the remaining orb
 		/// time; afterwards every affected body's velocity is damped.
 		/// </summary>
-		internal IEnumerator RPCMagnetSpin(ServerMagnetContainer arg2)
+		internal IEnumerator RPCMagnetSpin(ServerMagnetContainer magnet)
 		{
 			List<KinematicCharacterMotor> kineList = new List<KinematicCharacterMotor>();
 			List<CharacterMotor> motorList = new List<CharacterMotor>();
@@ -859,15 +859,15 @@ namespace NorleNex
 			float stopWatch = 0f;
 			// Time advances by fixedDeltaTime per WaitForFixedUpdate, so the duration follows
 			// physics steps, not frame rate.
-			while (stopWatch < arg2.killTime * 0.95f)
+			while (stopWatch < magnet.killTime * 0.95f)
 			{
-				if (stopWatch <= arg2.orbDuration)
+				if (stopWatch <= magnet.orbDuration)
 				{
 					// The ToList snapshot is taken each step, so enemies entering the radius later
 					// are caught and those leaving are released.
 					foreach (TeamComponent teamComponent in PlayableSora.GetHostileTeamMembers().Where(
 						(TeamComponent x) => x != null
-							&& Vector3.Distance(arg2.spawnPoint, x.transform.position) < arg2.maxDistanceFromOrb).ToList())
+							&& Vector3.Distance(magnet.spawnPoint, x.transform.position) < magnet.maxDistanceFromOrb).ToList())
 					{
 						if (teamComponent == null) continue;
 
@@ -883,12 +883,12 @@ namespace NorleNex
 						if (characterBody == null || characterBody.isBoss || characterBody.isElite) continue;
 						if (characterBody.healthComponent == null || !characterBody.healthComponent.alive) continue;
 
-						Vector3 directionToOrb = (arg2.spawnPoint - teamComponent.transform.position).normalized;
+						Vector3 directionToOrb = (magnet.spawnPoint - teamComponent.transform.position).normalized;
 						// This is a horizontal vector perpendicular to the pull. It is zero when
 						// the enemy is straight above or below the orb, so such enemies get no
 						// swirl.
 						Vector3 tangent = Vector3.Cross(directionToOrb, Vector3.up);
-						float distanceToOrb = Vector3.Distance(arg2.spawnPoint, teamComponent.transform.position);
+						float distanceToOrb = Vector3.Distance(magnet.spawnPoint, teamComponent.transform.position);
 
 						if (!rbList.Contains(rb))
 						{
@@ -929,7 +929,7 @@ namespace NorleNex
 							&& soh.targetStateMachine.state != null
 							&& soh.targetStateMachine.state.GetType() != typeof(EntityStates.StunState))
 						{
-							float remaining = arg2.orbDuration - stopWatch;
+							float remaining = magnet.orbDuration - stopWatch;
 							if (remaining > 0.05f) soh.SetStun(remaining * 0.95f);
 						}
 					}
@@ -964,9 +964,9 @@ namespace NorleNex
 		{
 			if (particle == null) yield break;
 
-			GameObject instance = UnityEngine.Object.Instantiate<GameObject>(particle, pos, rot);
-			var particles = instance.GetComponentsInChildren<ParticleSystem>();
-			UnityEngine.Object.Destroy(instance, destroyLife);
+			GameObject fxInstance = UnityEngine.Object.Instantiate<GameObject>(particle, pos, rot);
+			var particles = fxInstance.GetComponentsInChildren<ParticleSystem>();
+			UnityEngine.Object.Destroy(fxInstance, destroyLife);
 
 			yield return new WaitForSeconds(emissionLife);
 
