@@ -429,13 +429,13 @@ namespace NorleNex
 
             // The first HIRC field is the object count. The merged count adds one per new Sound,
             // Action and Event, so three per voice.
-            uint existingSourceCount = System.BitConverter.ToUInt32(hircBytes, 0);
+            uint existingObjectCount = System.BitConverter.ToUInt32(hircBytes, 0);
             var existingHircEntries = new Dictionary<uint, (byte Type, byte[] Data)>();
             int hircOffset = 4;
             // Each HIRC object is a type byte, a 4-byte length and a body that begins with its
             // 4-byte ID. A length under 4 cannot hold the ID, so parsing stops there. Later
             // objects with the same ID overwrite earlier ones in the lookup.
-            for (uint i = 0; i < existingSourceCount && hircOffset + 5 <= hircBytes.Length; i++)
+            for (uint i = 0; i < existingObjectCount && hircOffset + 5 <= hircBytes.Length; i++)
             {
                 byte type = hircBytes[hircOffset];
                 int chunkLen = System.BitConverter.ToInt32(hircBytes, hircOffset + 1);
@@ -583,7 +583,7 @@ namespace NorleNex
 
                     bw.Write(System.Text.Encoding.ASCII.GetBytes("HIRC"));
                     bw.Write((uint)newHircSection);
-                    bw.Write(existingSourceCount + (uint)newHircChunks.Count);
+                    bw.Write(existingObjectCount + (uint)newHircChunks.Count);
                     // Existing objects, verbatim
                     bw.Write(hircBytes, 4, existingHircContentSize);
                     foreach (var (Type, Data) in newHircChunks)

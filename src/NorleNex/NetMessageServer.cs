@@ -81,10 +81,10 @@ namespace NorleNex
 
         public ServerDamageContainer() { }
 
-        public ServerDamageContainer(DamageInfo damage, GameObject enemyHurboxGO)
+        public ServerDamageContainer(DamageInfo damage, GameObject enemyHurtboxGO)
         {
             this.damage = damage;
-            this.enemyGO = enemyHurboxGO;
+            this.enemyGO = enemyHurtboxGO;
         }
 
         public void DealDamage()
@@ -313,7 +313,7 @@ namespace NorleNex
             }
 
             TeamComponent attackerTeam = attackerObj.GetComponent<TeamComponent>();
-            TeamIndex teamIndex = attackerTeam != null ? (TeamIndex)attackerTeam.teamIndex : TeamIndex.Player;
+            TeamIndex teamIndex = attackerTeam != null ? attackerTeam.teamIndex : TeamIndex.Player;
 
             BlastAttack blastAttack = new BlastAttack
             {

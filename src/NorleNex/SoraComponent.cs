@@ -179,7 +179,7 @@ namespace NorleNex
                     }
                 }
 
-                uint skinIndex = self != null ? (uint)self.skinIndex : 0u;
+                uint skinIndex = self != null ? self.skinIndex : 0u;
                 BuildSoraModelForSkin(skinIndex);
             }
         }

@@ -75,7 +75,7 @@ namespace EntityStates.Sora
         /// Eases from 1 at t=0 to 0 at t=1 as 1 - t^3, so the dash keeps near full speed early and
         /// drops sharply at the end; at t=0.5 the factor is 0.875.
         /// </summary>
-        private float DashExponentialCurve(float t)
+        private float DashSpeedCurve(float t)
         {
             return -1 * Mathf.Pow(t, 3) + 1;
         }
@@ -131,7 +131,7 @@ namespace EntityStates.Sora
                 // Speed is at least speedScale but grows with move speed; at moveSpeed 20 the peak
                 // is 24.
                 float dashForwardSpeed = Mathf.Max(speedScale, base.characterBody.moveSpeed * 1.2f);
-                base.characterMotor.velocity = (initAimVector * dashForwardSpeed) * DashExponentialCurve(t);
+                base.characterMotor.velocity = (initAimVector * dashForwardSpeed) * DashSpeedCurve(t);
                 base.characterDirection.forward = initAimVector;
             }
             else if (base.isAuthority && base.fixedAge <= duration * (percentTimeSpentDashing + percentTimeSpentWaiting))
@@ -162,8 +162,8 @@ namespace EntityStates.Sora
         private float GetAnimationTime(string clipName)
         {
             // First() throws if no clip matches the name, ignoring case.
-            float speed = base.characterDirection.modelAnimator.runtimeAnimatorController.animationClips.Where(x => x.name.ToLower().Equals(clipName.ToLower())).First().length;
-            return speed / animatorSpeedScale;
+            float clipLength = base.characterDirection.modelAnimator.runtimeAnimatorController.animationClips.Where(x => x.name.ToLower().Equals(clipName.ToLower())).First().length;
+            return clipLength / animatorSpeedScale;
         }
     }
 }

@@ -33,7 +33,7 @@ namespace EntityStates.Sora
         /// Eases from 1 down to 0, e.g. f(0)=1, f(0.5)=0.875, f(1)=0. The dash starts at full speed
         /// and stops at the end of its phase.
         /// </summary>
-        private float DashExponentialCurve(float t)
+        private float DashSpeedCurve(float t)
         {
             return -1.0f * MathF.Pow(t, 3) + 1;
         }
@@ -90,13 +90,13 @@ namespace EntityStates.Sora
             if (base.isAuthority && fixedAge <= duration * percentTimeSpentDashing)
             {
                 // start fast, then slow down
-                float exponentialInterpolation = (base.fixedAge / (this.duration * this.percentTimeSpentDashing));
+                float dashProgress = (base.fixedAge / (this.duration * this.percentTimeSpentDashing));
                 // use the larger of the base dash speed and a boost over the current move speed.
-                float authoritativeSpeedScale = Mathf.Max(
+                float dashSpeed = Mathf.Max(
                     this.speedScale,
                     base.characterBody.moveSpeed * 1.2f
                 );
-                base.characterMotor.velocity = this.initAimVector * authoritativeSpeedScale * DashExponentialCurve(exponentialInterpolation);
+                base.characterMotor.velocity = this.initAimVector * dashSpeed * DashSpeedCurve(dashProgress);
                 base.characterDirection.forward = this.initAimVector;
                 
             }
@@ -111,8 +111,7 @@ namespace EntityStates.Sora
                 base.characterMotor.velocity *= 0f; //prevent player from moving mid dash airborne in case dash lockout is longer than dash animation
 
                 // After the dash window, control passes to a 0.1 s Lockout state.
-                Lockout state = new Lockout(lockoutStateDuration);
-                outer.SetNextState(state);
+                outer.SetNextState(new Lockout(lockoutStateDuration));
             }
         }
 

@@ -126,7 +126,7 @@ namespace EntityStates.Sora
 
                     float circleRadius = Random.Range(12f, 16f);
 
-                    Vector3 circleVec = new Vector3((float)Mathf.Cos(angleX), 0.1f, (float)Mathf.Sin(angleX)) * circleRadius + base.transform.position;
+                    Vector3 circleVec = new Vector3(Mathf.Cos(angleX), 0.1f, Mathf.Sin(angleX)) * circleRadius + base.transform.position;
 
                     //figure out ground spot
                     if (Physics.Raycast(circleVec + (Vector3.up * 10f), Vector3.down, out RaycastHit hit))

@@ -108,8 +108,8 @@ namespace EntityStates.Sora
 
 		private float GetAnimationTime(string clipName)
 		{
-			float speed = base.characterDirection.modelAnimator.runtimeAnimatorController.animationClips.Where(x => x.name.ToLower().Equals(clipName.ToLower())).First().length;
-			return speed / animatorSpeedScale;
+			float clipLength = base.characterDirection.modelAnimator.runtimeAnimatorController.animationClips.Where(x => x.name.ToLower().Equals(clipName.ToLower())).First().length;
+			return clipLength / animatorSpeedScale;
 		}
 
 		public override void OnExit()
