@@ -924,13 +924,13 @@ namespace NorleNex
 							characterMotor.velocity = rb.velocity;
 						}
 
-						SetStateOnHurt soh = characterBody.GetComponent<SetStateOnHurt>();
-						if (soh != null && soh.canBeStunned && soh.targetStateMachine != null
-							&& soh.targetStateMachine.state != null
-							&& soh.targetStateMachine.state.GetType() != typeof(EntityStates.StunState))
+						SetStateOnHurt stateOnHurt = characterBody.GetComponent<SetStateOnHurt>();
+						if (stateOnHurt != null && stateOnHurt.canBeStunned && stateOnHurt.targetStateMachine != null
+							&& stateOnHurt.targetStateMachine.state != null
+							&& stateOnHurt.targetStateMachine.state.GetType() != typeof(EntityStates.StunState))
 						{
 							float remaining = magnet.orbDuration - stopWatch;
-							if (remaining > 0.05f) soh.SetStun(remaining * 0.95f);
+							if (remaining > 0.05f) stateOnHurt.SetStun(remaining * 0.95f);
 						}
 					}
 				}

@@ -289,34 +289,34 @@ namespace NorleNex
                     continue;
                 }
 
-                ParticleSystem.ShapeModule smod = particleSystem.shape;
-                if (!smod.enabled)
+                ParticleSystem.ShapeModule shape = particleSystem.shape;
+                if (!shape.enabled)
                 {
                     continue;
                 }
 
                 bool shouldSanitizeShape = false;
-                if (smod.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer)
+                if (shape.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer)
                 {
-                    SkinnedMeshRenderer smrCached = smod.skinnedMeshRenderer;
-                    if (smrCached == null || !smrCached.gameObject.activeInHierarchy || !smrCached.enabled || smrCached.sharedMesh == null || smrCached.sharedMesh.vertexCount == 0)
+                    SkinnedMeshRenderer shapeSkinnedRenderer = shape.skinnedMeshRenderer;
+                    if (shapeSkinnedRenderer == null || !shapeSkinnedRenderer.gameObject.activeInHierarchy || !shapeSkinnedRenderer.enabled || shapeSkinnedRenderer.sharedMesh == null || shapeSkinnedRenderer.sharedMesh.vertexCount == 0)
                     {
                         shouldSanitizeShape = true;
                     }
                 }
-                else if (smod.shapeType == ParticleSystemShapeType.MeshRenderer)
+                else if (shape.shapeType == ParticleSystemShapeType.MeshRenderer)
                 {
-                    MeshRenderer mrCached = smod.meshRenderer;
-                    MeshFilter mfCached = (mrCached != null) ? mrCached.GetComponent<MeshFilter>() : null;
-                    if (mrCached == null || !mrCached.gameObject.activeInHierarchy || !mrCached.enabled || mfCached == null || mfCached.sharedMesh == null || mfCached.sharedMesh.vertexCount == 0)
+                    MeshRenderer shapeMeshRenderer = shape.meshRenderer;
+                    MeshFilter shapeMeshFilter = (shapeMeshRenderer != null) ? shapeMeshRenderer.GetComponent<MeshFilter>() : null;
+                    if (shapeMeshRenderer == null || !shapeMeshRenderer.gameObject.activeInHierarchy || !shapeMeshRenderer.enabled || shapeMeshFilter == null || shapeMeshFilter.sharedMesh == null || shapeMeshFilter.sharedMesh.vertexCount == 0)
                     {
                         shouldSanitizeShape = true;
                     }
                 }
-                else if (smod.shapeType == ParticleSystemShapeType.Mesh)
+                else if (shape.shapeType == ParticleSystemShapeType.Mesh)
                 {
-                    Mesh meshCached = smod.mesh;
-                    if (meshCached == null || meshCached.vertexCount == 0)
+                    Mesh shapeMesh = shape.mesh;
+                    if (shapeMesh == null || shapeMesh.vertexCount == 0)
                     {
                         shouldSanitizeShape = true;
                     }
@@ -326,8 +326,8 @@ namespace NorleNex
                 {
                     if (primarySoraSkinnedMesh != null)
                     {
-                        smod.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer;
-                        smod.skinnedMeshRenderer = primarySoraSkinnedMesh;
+                        shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer;
+                        shape.skinnedMeshRenderer = primarySoraSkinnedMesh;
                     }
                     else
                     {
