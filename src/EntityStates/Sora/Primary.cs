@@ -285,25 +285,25 @@ namespace EntityStates.Sora
 
                 if (teamComponents != null)
                 {
-                    foreach (var team in teamComponents)
+                    foreach (var teamMember in teamComponents)
                     {
-                        CharacterBody characterBody = team.transform.root.GetComponentInChildren<CharacterBody>();
+                        CharacterBody memberBody = teamMember.transform.root.GetComponentInChildren<CharacterBody>();
 
-                        if (characterBody == null || characterBody.healthComponent == null || !characterBody.healthComponent.alive) { continue; }
+                        if (memberBody == null || memberBody.healthComponent == null || !memberBody.healthComponent.alive) { continue; }
 
-                        if (Vector3.Distance(team.transform.position, transform.position) > searchDistance) { continue; }
+                        if (Vector3.Distance(teamMember.transform.position, transform.position) > searchDistance) { continue; }
 
                         // Vector3.zero means no candidate has been found yet, both here and in the
                         // checks below.
                         if (closestPos == Vector3.zero)
                         {
-                            closestPos = team.transform.position;
+                            closestPos = teamMember.transform.position;
                         }
                         else
                         {
-                            if (Vector3.Distance(team.transform.position, transform.position) < Vector3.Distance(closestPos, transform.position))
+                            if (Vector3.Distance(teamMember.transform.position, transform.position) < Vector3.Distance(closestPos, transform.position))
                             {
-                                closestPos = team.transform.position;
+                                closestPos = teamMember.transform.position;
                             }
                         }
                     }
